@@ -1,0 +1,8 @@
+namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Enums
+{
+    enum MonitorType
+    {
+        PnPDeviceChanged,
+        DisplayChanged
+    }
+}
