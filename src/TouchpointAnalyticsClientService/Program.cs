@@ -35,7 +35,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             var mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(mutexRule);
             singleInstanceMutex = new Mutex(false, "Global\\" + "IXVEVO Touchpoint Analytics Client Service Multiple Instance Blocker");
-            singleInstanceMutex.SetAccessControl(mutexSecurity);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) singleInstanceMutex.SetAccessControl(mutexSecurity);
         }
 
         static void Main()

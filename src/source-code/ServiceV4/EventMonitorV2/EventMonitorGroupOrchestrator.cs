@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
-using IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Builder;
 using IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher;
 using IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Settings;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors;

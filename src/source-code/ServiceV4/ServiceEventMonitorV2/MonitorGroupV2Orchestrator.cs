@@ -1,4 +1,3 @@
-using IXVEVO.Code.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects.Attributes;

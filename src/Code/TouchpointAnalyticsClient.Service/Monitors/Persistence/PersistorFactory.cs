@@ -2,7 +2,6 @@ using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Serialization.Enum;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Service.Common;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer;

@@ -1,8 +1,6 @@
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Header;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Serialization;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Service.Common;

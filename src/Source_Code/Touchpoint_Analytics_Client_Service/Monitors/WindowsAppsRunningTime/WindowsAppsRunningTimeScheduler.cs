@@ -7,7 +7,6 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors;
 using System.Timers;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation;
-using IXVEVO.TouchpointAnalyticsClient.Service.Triggers;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 
 namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
@@ -90,7 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
         {
             lock (Scheduler)
             {
-                
+                Scheduler.Start();
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using IXVEVO.TouchpointAnalyticsClient.API.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
