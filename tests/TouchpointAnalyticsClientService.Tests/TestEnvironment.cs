@@ -25,7 +25,12 @@ namespace TouchpointAnalyticsClientService.Tests
         /// <summary>Sets a registry value of the service key (subKey null = the key itself).</summary>
         public TestEnvironment Registry(string subKey, string name, object value)
         {
-            var path = subKey == null ? RegistryPath : RegistryPath + "\\" + subKey;
+            return MachineRegistry(subKey == null ? RegistryPath : RegistryPath + "\\" + subKey, name, value);
+        }
+
+        /// <summary>Sets a value (null = removes it) of any HKLM key.</summary>
+        public TestEnvironment MachineRegistry(string path, string name, object value)
+        {
             using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(path))
             {
                 var old = key.GetValue(name);
@@ -41,6 +46,15 @@ namespace TouchpointAnalyticsClientService.Tests
             return this;
         }
 
+        /// <summary>Replaces a file's content (null = removes the file) until disposed.</summary>
+        public TestEnvironment ReplaceFile(string path, string content)
+        {
+            var old = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            if (content == null) File.Delete(path); else File.WriteAllText(path, content);
+            _undo.Add(() => { if (old == null) File.Delete(path); else File.WriteAllBytes(path, old); });
+            return this;
+        }
+
         /// <summary>The user's data-collection consent (ProcessData).</summary>
         public TestEnvironment Consent(bool given = true) => Registry(null, "ProcessData", given ? 1 : 0);
 
@@ -51,6 +65,16 @@ namespace TouchpointAnalyticsClientService.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
             Write(ConfigFile, json);
             _undo.Add(() => Write(ConfigFile, old));
+            return this;
+        }
+
+        /// <summary>Replaces the bundled configuration of the install folder (null = none) until disposed.</summary>
+        public TestEnvironment BundledConfiguration(string json)
+        {
+            var path = Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json");
+            var old = File.Exists(path) ? File.ReadAllText(path) : null;
+            Write(path, json);
+            _undo.Add(() => Write(path, old));
             return this;
         }
 

@@ -7,6 +7,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
     {
         internal const string RegistryPath = @"SOFTWARE\IXVEVO\IXVEVO Touchpoint Analytics Client";
 
+        private static readonly object RegistryLock = new object();
+
         /// <summary>The consent an IT deployer gave for the whole machine (registry value DeployerConsent).</summary>
         public static bool HasDeployerConsent => ReadRegistryFlag(null, "DeployerConsent") ?? false;
 
@@ -17,6 +19,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         internal static bool? ReadRegistryFlag(string subKey, string name)
         {
             var path = string.IsNullOrEmpty(subKey) ? RegistryPath : RegistryPath + "\\" + subKey;
+            // one read at a time: Mono's file-backed registry loses values when keys open and close on several threads
+            lock (RegistryLock)
             using (var key = Registry.LocalMachine.OpenSubKey(path))
             {
                 var value = key?.GetValue(name);

@@ -47,7 +47,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation
             {
                 // We can't aggregate no new info. Invalidate existent samples
                 LOG.Info($"Not enought packets available for aggregation for monitor [{monitor}]. Minimum Expected [{_collectedSamplesOperMin}]; Found [{persistorForMonitor.RunInvokedCount}]. Existent samples will be deleted.");
-                persistorForMonitor.Cleanup();
+                persistorForMonitor.Rollback();
                 LOG.Info("Samples discarded. Ready to collect new samples.");
             }
             else

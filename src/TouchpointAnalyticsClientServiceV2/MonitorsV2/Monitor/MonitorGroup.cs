@@ -186,6 +186,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
             Task.Run(() => {
                 var cache = (SerializedCache) MonitorCache.ForMonitor(fromMonitor);
                 cache.AppendToFile(dataClasses);
+                var waiting = cache.TakeAll();
+                if (waiting.Count > 0) UploadDataClasses(waiting);
             });
         }
 

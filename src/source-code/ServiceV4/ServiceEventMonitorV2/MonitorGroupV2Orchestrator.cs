@@ -75,6 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
                 }
 
                 // base on the group type, read triggers independantly
+                try {
                 if (groupConf.Type == MonitorGroupType.SAMPLED)
                 {
                     groupConf.AggregationTriggers.Select(GetTriggerForConf).ToList().ForEach(group.AddAggregationTrigger);
@@ -88,6 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
                 {
                     LOG.WarnFormat("Unknown monitor group type: {0}", groupConf.Type);
                 }
+                } catch (Exception e) { LOG.WarnFormat("[MONITOR GROUP {0}] Not started: {1}", groupConf.Name, e.Message); continue; }
 
                 groups.Add(group);
             }

@@ -34,7 +34,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             {
                 LOG.Info($"There are [{aggFilesLength}] aggregated values availables. Minimum expected: [{_monitorGroupTransferData}]. Content will be transfered");
 
-                CreateObjectsToTransfer(monitor, monitorGroup, aggFilesToProcess, aggType);
+                TransferObjects(CreateObjectsToTransfer(monitor, monitorGroup, aggFilesToProcess, aggType), monitor);
             }
             else
             {

@@ -184,7 +184,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                         {
                             var attributeName = objectCreator.GetAttributeId(index, statIndex, operationIndex);
                             var attrValue = objectCreator.GetOperationValue(index, statIndex, operationIndex);
-                            jsonAggEventData.Add(attributeName, attrValue);
+                            jsonAggEventData.Add(attributeName, (JToken)attrValue);
                         }
                     }
                     jsonAggEventData = UpdateJObjectValue("I", instanceValue += 1, jsonAggEventData);

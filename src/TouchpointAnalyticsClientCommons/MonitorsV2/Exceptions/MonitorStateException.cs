@@ -1,0 +1,12 @@
+using System;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.MonitorsV2.Exceptions
+{
+    /// <summary>A monitor or monitor group was asked for something its type or state does not allow.</summary>
+    public class MonitorStateException : Exception
+    {
+        public MonitorStateException(string message) : base(message)
+        {
+        }
+    }
+}

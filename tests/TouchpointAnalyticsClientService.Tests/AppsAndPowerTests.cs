@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using CloudStandIn;
+using IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
+using IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
+using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper;
+using Xunit;
+
+namespace TouchpointAnalyticsClientService.Tests
+{
+    /// <summary>App running time, power events and the external app communication servers.</summary>
+    public class AppsAndPowerTests
+    {
+        [Fact]
+        public void RunningTimeOfThisMachinesAppsReachesTheCloudTaggedWithTheGroup()
+        {
+            var port = FreePort();
+            var uploads = Path.Combine(Path.GetTempPath(), "apps-running-time-" + Guid.NewGuid().ToString("N"));
+            using (new TestEnvironment().Consent().Configuration("{\"cloud\":{\"url\":\"http://127.0.0.1:" + port + "/\"}}"))
+            using (var cloud = new CloudStandInServer(port, TestEnvironment.ConfigFile, uploads))
+            {
+                cloud.Start();
+                try
+                {
+                    WindowsAppsRunningTimeCollection.StartCollection(1, "AppsRunningTimeGroup");
+
+                    var upload = JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(uploads))));
+                    Assert.NotNull(upload["unit"]["TouchpointAnalyticsClientID"]);
+                    var apps = upload["events"].Select(e => e["7.44"]).ToList();
+                    Assert.All(apps, app => Assert.Equal("AppsRunningTimeGroup", (string)app["1"]));
+                    // this test's own process runs, and the first process ran the whole (1 s) interval
+                    Assert.Contains(apps, app => (string)app["2"] == Process.GetCurrentProcess().ProcessName && (int)app["4"] >= 1);
+                    Assert.Equal(1, (int)apps.Single(app => (string)app["2"] == Process.GetProcessById(1).ProcessName)["3"]);
+                }
+                finally
+                {
+                    cloud.Stop();
+                    Directory.Delete(uploads, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void HiddenWindowPausesTheRunningTimeTimerOnSuspendAndStartsItOnResume()
+        {
+            var group = "{\"Description\":\"AppsRunningTimeGroup\",\"SamplePeriod\":60,\"AggregationType\":0,\"Monitors\":[\"WindowsAppsRunningTime\"]}";
+            using (new TestEnvironment().Configuration("{\"monitorGroups\":[" + group + "]}"))
+            {
+                // as the service runs it: a message loop of its own
+                PowerOptimizationUtils window = null;
+                Exception failure = null;
+                var loop = new Thread(() =>
+                {
+                    try { Application.Run(window = new PowerOptimizationUtils()); }
+                    catch (Exception e) { failure = e; }
+                });
+                loop.Start();
+                SpinWait.SpinUntil(() => failure != null || (window != null && window.IsHandleCreated), TimeSpan.FromSeconds(20));
+                Assert.Null(failure);
+                Assert.True(window.IsHandleCreated);
+                Assert.False(window.Visible);
+
+                var onPowerModeChanged = typeof(PowerOptimizationUtils).GetMethod("OnPowerModeChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+                onPowerModeChanged.Invoke(window, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Suspend) });
+                Assert.False(RunningTimeTimer().Enabled);
+
+                onPowerModeChanged.Invoke(window, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+                Assert.True(RunningTimeTimer().Enabled);
+                // right after a resume the monitors skip sampling
+                Assert.False(new DeviceInformationHelper().CanCollectDataOnRestartOrResume("WindowsAppsRunningTime"));
+
+                window.BeginInvoke(new Action(window.Close));
+                Assert.True(loop.Join(TimeSpan.FromSeconds(20)));
+                WindowsAppsRunningTimeScheduler.PauseOrStopTimer();
+                DeviceInformationHelper.LastResumeTime = DateTime.MinValue;
+            }
+        }
+
+        [Fact]
+        public void ServerKeepsAndAnswersAMessageOnItsConfiguredLoopbackPort()
+        {
+            var port = FreePort();
+            using (new TestEnvironment().Configuration("{\"service\":{\"externalApps\":{\"communicationServerPort\":" + port + "}}}"))
+            {
+                var server = new ExternalAppCommunicationServer();
+                Assert.True(server.Start());
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", port))
+                    using (var reader = new StreamReader(client.GetStream()))
+                    using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true })
+                    {
+                        writer.WriteLine("gpu: state=balanced");
+                        Assert.Equal("ACK gpu: state=balanced", reader.ReadLine());
+                    }
+                    Assert.Equal("gpu: state=balanced", IOHandler.ReadEncryptedContent(server.MessageFile));
+                }
+                finally
+                {
+                    server.Stop();
+                    File.Delete(server.MessageFile);
+                }
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port).Dispose());
+            }
+        }
+
+        [Fact]
+        public void ServerWithoutConfiguredPortDoesNotStart()
+        {
+            using (new TestEnvironment().Configuration("{\"service\":{}}"))
+            {
+                Assert.False(new ExternalAppRpcReceiver().Start());
+            }
+        }
+
+        private static System.Timers.Timer RunningTimeTimer()
+        {
+            var schedulerType = typeof(WindowsAppsRunningTimeCollection).Assembly.GetType("IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime.WindowsAppsRunningTimeScheduler");
+            var scheduler = schedulerType.GetField("Scheduler", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            return (System.Timers.Timer)schedulerType.GetField("timeRunningTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scheduler);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}

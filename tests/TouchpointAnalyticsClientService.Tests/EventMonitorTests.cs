@@ -1,0 +1,73 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using IXVEVO.TouchpointAnalyticsClient.Commons.MonitorModels;
+using IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor;
+using IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher;
+using Xunit;
+
+namespace TouchpointAnalyticsClientService.Tests
+{
+    /// <summary>Event monitors: the PnP device publisher of the configuration and its subscriber plug-ins.</summary>
+    public class EventMonitorTests
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        private static string Config(string allowed) =>
+            "{\"eventMonitorGroup\":[{\"name\":\"PeripheralsGroup\",\"publishers\":[{\"type\":\"PnPDeviceChanged\"," +
+            "\"setting\":{\"subscriber\":\"PnPEntityModel\",\"args\":{\"events\":\"removed,detected\",\"updatefreq\":24}," +
+            "\"allowedSubscribers\":[" + allowed + "]}}]}]}";
+
+        /// <summary>The publishers that the orchestrator started from the configuration.</summary>
+        private static List<DeviceChangedPublisher> Publishers(EventMonitorGroupOrchestrator orchestrator)
+        {
+            var groups = (IEnumerable)typeof(EventMonitorGroupOrchestrator).GetField("_publisherGroups", Any).GetValue(orchestrator);
+            return groups.Cast<object>()
+                .Select(g => (DeviceChangedPublisher)g.GetType().GetProperty("MonitorObject", Any).GetValue(g))
+                .ToList();
+        }
+
+        [Fact]
+        public void PublishedEventReachesTheAllowedSubscriberUntilClosed()
+        {
+            using (new TestEnvironment().Consent().Configuration(Config("\"PnPDeviceLogger\"")).Plugins())
+            {
+                var orchestrator = new EventMonitorGroupOrchestrator();
+                orchestrator.Begin();
+                var publisher = Publishers(orchestrator).Single();
+                dynamic logger = publisher._subscribed.Single();
+                Assert.Equal("PnPDeviceLoggerMonitor", ((object)logger).GetType().Name);
+
+                // what the publisher's updatefreq timer does when it fires
+                typeof(DeviceChangedPublisher).GetMethod("TimerNotification", Any).Invoke(publisher, new object[] { null });
+                for (int i = 0; i < 100 && ((string[])logger.Received).Length == 0; i++) Thread.Sleep(100);
+                var received = (string[])logger.Received;
+                Assert.Single(received);
+                Assert.Contains("\ttimetriggered\t", received[0]);
+
+                orchestrator.Close();
+                Assert.True((bool)logger.Completed);
+                Assert.Empty(publisher._subscribed);
+                publisher.PublishEvent(new PnPEntityModel { EventType = "detected" });
+                Thread.Sleep(300);
+                Assert.Single((string[])logger.Received);
+            }
+        }
+
+        [Fact]
+        public void SubscriberNotInAllowedSubscribersIsRefused()
+        {
+            using (new TestEnvironment().Consent().Configuration(Config("\"PnPDeviceAudit\"")).Plugins())
+            {
+                var orchestrator = new EventMonitorGroupOrchestrator();
+                orchestrator.Begin();
+                var subscribed = Publishers(orchestrator).Single()._subscribed.Select(s => s.GetType().Name);
+                Assert.Equal(new[] { "PnPDeviceAuditMonitor" }, subscribed);
+                orchestrator.Close();
+            }
+        }
+    }
+}
