@@ -85,9 +85,10 @@ namespace TouchpointAnalyticsClientService.Tests
                 Assert.All(upload["events"], e => Assert.Equal("7.43", ((JProperty)e.Single()).Name));
                 var processNames = new HashSet<string>(System.Diagnostics.Process.GetProcesses().Select(p => p.ProcessName));
                 Assert.Contains(events, e => processNames.Contains((string)e["2"]));
+                Assert.Contains(events, e => (double)e["13"] > 0);
                 foreach (var e in events)
                 {
-                    Assert.True((double)e["8"] >= 0 && (double)e["13"] > 0);
+                    Assert.True((double)e["8"] >= 0 && (double)e["13"] >= 0); // a kernel thread using CPU has no memory
                     Assert.Equal("ProcessMonitorGroup", (string)e["1"]);
                     Assert.True(e["12"] != null && e["17"] != null && e["I"] != null);
                     var dt = TimeUtils.ParseDateTime((string)e["DT"], new[] { "yyyyMMddTHHmmss" });
