@@ -25,7 +25,7 @@ namespace TouchpointAnalyticsClientService.Tests
         [Fact]
         public void RunningTimeOfThisMachinesAppsReachesTheCloudTaggedWithTheGroup()
         {
-            var port = FreePort();
+            var port = TestEnvironment.FreePort();
             var uploads = Path.Combine(Path.GetTempPath(), "apps-running-time-" + Guid.NewGuid().ToString("N"));
             using (new TestEnvironment().Consent().Configuration("{\"cloud\":{\"url\":\"http://127.0.0.1:" + port + "/\"}}"))
             using (var cloud = new CloudStandInServer(port, TestEnvironment.ConfigFile, uploads))
@@ -90,7 +90,7 @@ namespace TouchpointAnalyticsClientService.Tests
         [Fact]
         public void ServerKeepsAndAnswersAMessageOnItsConfiguredLoopbackPort()
         {
-            var port = FreePort();
+            var port = TestEnvironment.FreePort();
             using (new TestEnvironment().Configuration("{\"service\":{\"externalApps\":{\"communicationServerPort\":" + port + "}}}"))
             {
                 var server = new ExternalAppCommunicationServer();
@@ -129,15 +129,6 @@ namespace TouchpointAnalyticsClientService.Tests
             var schedulerType = typeof(WindowsAppsRunningTimeCollection).Assembly.GetType("IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime.WindowsAppsRunningTimeScheduler");
             var scheduler = schedulerType.GetField("Scheduler", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             return (System.Timers.Timer)schedulerType.GetField("timeRunningTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scheduler);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using CloudStandIn;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
@@ -35,10 +33,7 @@ namespace TouchpointAnalyticsClientService.Tests
 
         public CloudTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = TestEnvironment.FreePort();
 
             var config = JObject.Parse(File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json")));
             config["cloud"]["url"] = $"http://127.0.0.1:{_port}/";

@@ -88,6 +88,16 @@ namespace TouchpointAnalyticsClientService.Tests
             return this;
         }
 
+        /// <summary>A loopback port free at the moment.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         private static void Write(string path, string content)
         {
             if (content == null) File.Delete(path);

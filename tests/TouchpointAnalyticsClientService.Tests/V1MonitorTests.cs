@@ -3,8 +3,6 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using CloudStandIn;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
@@ -47,7 +45,7 @@ namespace TouchpointAnalyticsClientService.Tests
         [Fact]
         public void SampledProcessesAreAggregatedAndUploadedAsEventsOfClass743()
         {
-            int port = FreePort();
+            int port = TestEnvironment.FreePort();
             var config = JObject.Parse(File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json")));
             config["cloud"]["url"] = $"http://127.0.0.1:{port}/";
             Directory.CreateDirectory(_work);
@@ -232,15 +230,6 @@ public class UnsignedMonitor : IProvider<IEnumerable<UnsignedData>> {
         private static void ResetMonitorKeeper()
         {
             typeof(MonitorKeeper).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>What the pipeline writes: monitor data, history, transfer files and the unit id.</summary>

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using CloudStandIn;
 using IXVEVO.TouchpointAnalyticsClient.API.History;
@@ -35,10 +33,7 @@ namespace TouchpointAnalyticsClientService.Tests
 
         public V2MonitorTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = TestEnvironment.FreePort();
 
             _uploads = Path.Combine(_work, "uploads");
             _config = JObject.Parse(File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json")));
