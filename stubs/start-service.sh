@@ -18,5 +18,7 @@ mono stubs/CloudStandIn/bin/Release/net48/CloudStandIn.exe --port 18080 --config
     --uploads "$root/run/cloud-uploads" > run/cloud.log 2>&1 &
 cloud=$!
 trap 'kill $cloud 2>/dev/null || true' EXIT
+# the service downloads its configuration at start: wait (up to 10 s) until the stand-in listens
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.2; done
 
 MONO_IOMAP=all xvfb-run -a mono-service -l:"$root/run/service.lock" -d:"$install" --no-daemon "$install/TouchpointAnalyticsClientService.exe"

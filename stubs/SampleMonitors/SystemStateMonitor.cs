@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Management;
 using IXVEVO.TouchpointAnalyticsClient.API.Providers;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Newtonsoft.Json.Linq;
@@ -55,24 +54,13 @@ namespace SampleMonitors
 
         private static double UptimeSeconds()
         {
-            if (File.Exists("/proc/uptime"))
-            {
-                return double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture);
-            }
-            return (uint)Environment.TickCount / 1000.0;
+            return double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture);
         }
 
         private static long? AvailableMemoryKb()
         {
-            if (File.Exists("/proc/meminfo"))
-            {
-                var line = File.ReadLines("/proc/meminfo").FirstOrDefault(l => l.StartsWith("MemAvailable:"));
-                return line == null ? (long?)null : long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
-            }
-            using (var searcher = new ManagementObjectSearcher("SELECT FreePhysicalMemory FROM Win32_OperatingSystem"))
-            {
-                return searcher.Get().Cast<ManagementObject>().Select(os => (long?)Convert.ToInt64(os["FreePhysicalMemory"])).FirstOrDefault();
-            }
+            var line = File.ReadLines("/proc/meminfo").FirstOrDefault(l => l.StartsWith("MemAvailable:"));
+            return line == null ? (long?)null : long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
         }
     }
 }

@@ -27,24 +27,44 @@ namespace TouchpointAnalyticsClientService.Tests
         {
             var port = TestEnvironment.FreePort();
             var uploads = Path.Combine(Path.GetTempPath(), "apps-running-time-" + Guid.NewGuid().ToString("N"));
-            using (new TestEnvironment().Consent().Configuration("{\"cloud\":{\"url\":\"http://127.0.0.1:" + port + "/\"}}"))
+            // an hourly group: the scheduler's own timer does not elapse during the test
+            var config = "{\"cloud\":{\"url\":\"http://127.0.0.1:" + port + "/\"},\"ownership\":{\"blackListProviders\":[\"WindowsAppsRunningTime\"]}," +
+                "\"monitorGroups\":[{\"Description\":\"AppsRunningTimeGroup\",\"SamplePeriod\":60,\"AggregationType\":0,\"Monitors\":[\"WindowsAppsRunningTime\"]}]}";
+            using (var env = new TestEnvironment().Consent().Configuration(config)
+                .Registry("ProviderConsent", "WindowsAppsRunningTime", null).Registry(null, "DeployerConsent", null))
             using (var cloud = new CloudStandInServer(port, TestEnvironment.ConfigFile, uploads))
             {
                 cloud.Start();
                 try
                 {
-                    WindowsAppsRunningTimeCollection.StartCollection(1, "AppsRunningTimeGroup");
+                    // what the scheduler's timer runs when it elapses
+                    var elapsed = typeof(WindowsAppsRunningTimeScheduler).GetMethod("TimerTriggerCollection", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Action timerElapses = () => elapsed.Invoke(RunningTimeScheduler(), new object[] { null, null });
 
+                    // a blacklisted provider that neither the user nor the deployer consented to
+                    timerElapses();
+                    Assert.Empty(Directory.GetFiles(uploads));
+
+                    env.Registry(null, "DeployerConsent", 1);
+                    timerElapses();
                     var upload = JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(uploads))));
                     Assert.NotNull(upload["unit"]["TouchpointAnalyticsClientID"]);
                     var apps = upload["events"].Select(e => e["7.44"]).ToList();
                     Assert.All(apps, app => Assert.Equal("AppsRunningTimeGroup", (string)app["1"]));
-                    // this test's own process runs, and the first process ran the whole (1 s) interval
                     Assert.Contains(apps, app => (string)app["2"] == Process.GetCurrentProcess().ProcessName && (int)app["4"] >= 1);
-                    Assert.Equal(1, (int)apps.Single(app => (string)app["2"] == Process.GetProcessById(1).ProcessName)["3"]);
+                    // the first process ran the group's whole hour, or since it started
+                    var first = Process.GetProcessById(1);
+                    var ran = Math.Min(3600, (DateTime.Now - first.StartTime).TotalSeconds);
+                    Assert.InRange((long)apps.Single(app => (string)app["2"] == first.ProcessName)["3"], ran - 2, ran + 2);
+
+                    // the user's refusal outweighs the deployer's consent
+                    env.Registry("ProviderConsent", "WindowsAppsRunningTime", 0);
+                    timerElapses();
+                    Assert.Single(Directory.GetFiles(uploads));
                 }
                 finally
                 {
+                    WindowsAppsRunningTimeScheduler.PauseOrStopTimer();
                     cloud.Stop();
                     Directory.Delete(uploads, true);
                 }
@@ -124,11 +144,14 @@ namespace TouchpointAnalyticsClientService.Tests
             }
         }
 
+        private static object RunningTimeScheduler()
+        {
+            return typeof(WindowsAppsRunningTimeScheduler).GetField("Scheduler", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        }
+
         private static System.Timers.Timer RunningTimeTimer()
         {
-            var schedulerType = typeof(WindowsAppsRunningTimeCollection).Assembly.GetType("IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime.WindowsAppsRunningTimeScheduler");
-            var scheduler = schedulerType.GetField("Scheduler", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            return (System.Timers.Timer)schedulerType.GetField("timeRunningTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scheduler);
+            return (System.Timers.Timer)typeof(WindowsAppsRunningTimeScheduler).GetField("timeRunningTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(RunningTimeScheduler());
         }
     }
 }

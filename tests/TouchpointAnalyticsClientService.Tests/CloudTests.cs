@@ -45,7 +45,7 @@ namespace TouchpointAnalyticsClientService.Tests
         }
 
         [Fact]
-        public void ConfigurationIsDownloadedAtStartElseTheBundledOneIsCopied()
+        public void ConfigurationIsDownloadedAtStartElseTheBundledOneIsCopiedUnlessItWasTamperedWith()
         {
             const string key = "service.clientScheduling.fromHour";
             var bundledHour = (int)JObject.Parse(_config).SelectToken(key);
@@ -53,7 +53,7 @@ namespace TouchpointAnalyticsClientService.Tests
             served.SelectToken(key).Replace((bundledHour + 1) % 24);
             File.WriteAllText(_servedConfig, served.ToString());
 
-            using (new TestEnvironment().BundledConfiguration(_config).Configuration(null))
+            using (var env = new TestEnvironment().BundledConfiguration(_config).Configuration(null))
             {
                 using (StandIn())
                 {
@@ -68,6 +68,19 @@ namespace TouchpointAnalyticsClientService.Tests
 
                 Assert.Equal(_config, File.ReadAllText(TestEnvironment.ConfigFile));
                 Assert.Equal(bundledHour, TaConfigurationFile.Instance.ReadInt(key));
+
+                // stand-in down and a bundled file that does not parse: the started service stops with 1
+                File.Delete(TestEnvironment.ConfigFile);
+                env.BundledConfiguration("{ \"cloud\": tampered");
+                var offset = File.Exists(ServiceStartTests.LogFile) ? new FileInfo(ServiceStartTests.LogFile).Length : 0;
+                var critical = ServiceStartTests.CriticalEventFiles();
+                using (var service = ServiceStartTests.StartWithMonoService())
+                {
+                    Assert.True(service.WaitForExit(90000), "the service did not stop");
+                    Assert.Equal(1, service.ExitCode);
+                }
+                Assert.Contains("-- SECURITY EMERGENCY --", ServiceStartTests.ReadLog(offset));
+                ServiceStartTests.CriticalEventFiles().Except(critical).ToList().ForEach(File.Delete);
             }
         }
 

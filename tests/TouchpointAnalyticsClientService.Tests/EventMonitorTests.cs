@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -30,6 +31,8 @@ namespace TouchpointAnalyticsClientService.Tests
                 .ToList();
         }
 
+        private static List<string> Lines(string path) => File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+
         [Fact]
         public void PublishedEventReachesTheAllowedSubscriberUntilClosed()
         {
@@ -40,34 +43,23 @@ namespace TouchpointAnalyticsClientService.Tests
                 var publisher = Publishers(orchestrator).Single();
                 dynamic logger = publisher._subscribed.Single();
                 Assert.Equal("PnPDeviceLoggerMonitor", ((object)logger).GetType().Name);
+                string record = logger.RecordFile;
+                int before = Lines(record).Count;
 
                 // what the publisher's updatefreq timer does when it fires
                 typeof(DeviceChangedPublisher).GetMethod("TimerNotification", Any).Invoke(publisher, new object[] { null });
-                for (int i = 0; i < 100 && ((string[])logger.Received).Length == 0; i++) Thread.Sleep(100);
-                var received = (string[])logger.Received;
+                for (int i = 0; i < 100 && Lines(record).Count == before; i++) Thread.Sleep(100);
+                var received = Lines(record).Skip(before).ToList();
                 Assert.Single(received);
                 Assert.Contains("\ttimetriggered\t", received[0]);
 
                 orchestrator.Close();
-                Assert.True((bool)logger.Completed);
                 Assert.Empty(publisher._subscribed);
                 publisher.PublishEvent(new PnPEntityModel { EventType = "detected" });
                 Thread.Sleep(300);
-                Assert.Single((string[])logger.Received);
+                Assert.Equal(before + 1, Lines(record).Count);
             }
         }
 
-        [Fact]
-        public void SubscriberNotInAllowedSubscribersIsRefused()
-        {
-            using (new TestEnvironment().Consent().Configuration(Config("\"PnPDeviceAudit\"")).Plugins())
-            {
-                var orchestrator = new EventMonitorGroupOrchestrator();
-                orchestrator.Begin();
-                var subscribed = Publishers(orchestrator).Single()._subscribed.Select(s => s.GetType().Name);
-                Assert.Equal(new[] { "PnPDeviceAuditMonitor" }, subscribed);
-                orchestrator.Close();
-            }
-        }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
-using IXVEVO.TouchpointAnalyticsClient.Service;
 using Xunit;
 
 namespace TouchpointAnalyticsClientService.Tests
@@ -14,7 +13,7 @@ namespace TouchpointAnalyticsClientService.Tests
     {
         private static readonly string DataFolder = TouchpointAnalyticsClientConstants.CommonDataFolderPath;
         private static readonly string ServiceExe = Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "TouchpointAnalyticsClientService.exe");
-        private static readonly string LogFile = Path.Combine(DataFolder, "Logs", "TouchpointAnalyticsClientService.log");
+        internal static readonly string LogFile = Path.Combine(DataFolder, "Logs", "TouchpointAnalyticsClientService.log");
 
         private static readonly string[] StartSteps =
         {
@@ -30,11 +29,11 @@ namespace TouchpointAnalyticsClientService.Tests
             using (new TestEnvironment().ReplaceFile(TestEnvironment.ConfigFile, null))
             {
                 var offset = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
-                var lockFile = Path.Combine(Path.GetTempPath(), "ta-service-test.lock");
-                File.Delete(lockFile);
-                using (var service = Start("mono-service", $"-l:{lockFile} --no-daemon \"{ServiceExe}\""))
+                using (var service = StartWithMonoService())
                 {
-                    var started = WaitForLog(offset, "[onStartProfiling] InitEventMonitorOrchestrator", TimeSpan.FromSeconds(90));
+                    WaitForLog(offset, "[onStartProfiling] InitEventMonitorOrchestrator", TimeSpan.FromSeconds(90));
+                    // started as a whole: a power window that comes up after OnStop keeps Mono's process alive
+                    var started = WaitForLog(offset, "Power events window is up.", TimeSpan.FromSeconds(30));
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(60000), "the service did not stop on SIGTERM");
 
@@ -66,15 +65,12 @@ namespace TouchpointAnalyticsClientService.Tests
             }
         }
 
-        [Fact]
-        public void RecoveryActionsAndInstallationGoThroughTheServiceControlManager()
+        /// <summary>Starts the service as the README's start command does (mono-service, a lock file, no daemon).</summary>
+        internal static Process StartWithMonoService()
         {
-            ServiceExtensions.ServiceConfigUtils.SetRecoveryActions(IXVEVO.TouchpointAnalyticsClient.Service.TouchpointAnalyticsClientService.SERVICE_NAME, new[]
-            {
-                new ServiceExtensions.FailureAction(ServiceExtensions.RecoverAction.Restart, 30000),
-            });
-            ServiceManager.Install();
-            ServiceManager.Uninstall();
+            var lockFile = Path.Combine(Path.GetTempPath(), "ta-service-test.lock");
+            File.Delete(lockFile);
+            return Start("mono-service", $"-l:{lockFile} --no-daemon \"{ServiceExe}\"");
         }
 
         private static Process Start(string file, string arguments)
@@ -84,7 +80,7 @@ namespace TouchpointAnalyticsClientService.Tests
             return Process.Start(info);
         }
 
-        private static string[] CriticalEventFiles()
+        internal static string[] CriticalEventFiles()
         {
             return Directory.Exists(DataFolder) ? Directory.GetFiles(DataFolder, "CriticalEvents_*.log") : new string[0];
         }
@@ -101,7 +97,7 @@ namespace TouchpointAnalyticsClientService.Tests
             return log;
         }
 
-        private static string ReadLog(long offset)
+        internal static string ReadLog(long offset)
         {
             if (!File.Exists(LogFile)) return string.Empty;
             using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

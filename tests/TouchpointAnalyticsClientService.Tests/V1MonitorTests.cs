@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using CloudStandIn;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects.Attributes;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
@@ -48,36 +48,37 @@ namespace TouchpointAnalyticsClientService.Tests
             int port = TestEnvironment.FreePort();
             var config = JObject.Parse(File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json")));
             config["cloud"]["url"] = $"http://127.0.0.1:{port}/";
+            // the README demo's group: a sample a minute, aggregated and sent at each sample, not aligned to the hour
+            var group = config["monitorGroups"].Single(g => (string)g["Description"] == "ProcessMonitorGroup");
+            group["SamplePeriod"] = 1;
+            group["AggregationPeriod"] = 0;
+            group["AggregationType"] = 0;
             Directory.CreateDirectory(_work);
             File.WriteAllText(Path.Combine(_work, "served.json"), config.ToString());
+            var uploads = Path.Combine(_work, "uploads");
 
             using (new TestEnvironment().Consent().Configuration(config.ToString()).Plugins())
-            using (var cloud = new CloudStandInServer(port, Path.Combine(_work, "served.json"), Path.Combine(_work, "uploads")))
+            using (var cloud = new CloudStandInServer(port, Path.Combine(_work, "served.json"), uploads))
             {
                 cloud.Start();
                 ResetMonitorKeeper();
-                var monitor = MonitorKeeper.Instance[ProcessMonitor];
-                var group = TaConfigurationFile.Instance.ReadList<MonitorGroup>("monitorGroups").Single(g => g.Monitors.Contains(ProcessMonitor));
-                monitor.MonitorGroup = group.Description;
-
-                // what the orchestrator does at each sample period, then at the aggregation time
-                var sampledFrom = DateTime.Now;
-                var persistor = PersistorFactory.GetPacketPersistorForMonitor(ProcessMonitor, true);
-                monitor.Type.GetMethod("Setup").Invoke(Activator.CreateInstance(monitor.Type), null);
-                for (int i = 0; i < 2; i++)
+                var startedAt = DateTime.Now;
+                // as TouchpointAnalyticsClientService.StartMonitorAndAggregatorOrchestrators starts it
+                var orchestrator = new MonitorsOrchestrator();
+                Assert.True(orchestrator.StartSetup());
+                JObject upload = null;
+                try
                 {
-                    persistor.RunInvokedCount++;
-                    persistor.Save(new PacketSample((IEnumerable<object>)monitor.Type.GetMethod("Run").Invoke(Activator.CreateInstance(monitor.Type), null)));
+                    // the first sample is taken at the next full minute and sent at the one after it
+                    Assert.True(SpinWait.SpinUntil(() => (upload = FirstUpload(uploads)) != null, TimeSpan.FromMinutes(3.5)), "nothing was uploaded");
+                    Assert.True(SpinWait.SpinUntil(() => !Directory.EnumerateFiles(TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER + ProcessMonitor).Any(), TimeSpan.FromSeconds(10)),
+                        "the sent aggregation was not deleted");
                 }
-                Assert.Equal(2, IOHandler.ReadEncryptedLines(Directory.GetFiles(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + ProcessMonitor).Single()).Length);
-                persistor.FreezeForProcessing();
+                finally
+                {
+                    orchestrator.StopSetup();
+                }
 
-                var aggregator = new GroupAggregator(group.SamplePointsMin, new[] { ProcessMonitor });
-                aggregator.SetupTransfer(group.TransferData, group.TransferType);
-                var startTime = TimeUtils.FormatDateTime(sampledFrom.Date.AddHours(sampledFrom.Hour));
-                aggregator.Process(group, startTime, new Dictionary<string, object> { { "StartTime", sampledFrom }, { "EndTime", sampledFrom.AddHours(1) } }, (int)group.AggregationType);
-
-                var upload = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(_work, "uploads")).Single()));
                 Assert.NotNull(upload["unit"]);
                 var events = upload["events"].Select(e => (JObject)((JProperty)e.Single()).Value).ToList();
                 Assert.All(upload["events"], e => Assert.Equal("7.43", ((JProperty)e.Single()).Name));
@@ -90,13 +91,26 @@ namespace TouchpointAnalyticsClientService.Tests
                     Assert.Equal("ProcessMonitorGroup", (string)e["1"]);
                     Assert.True(e["12"] != null && e["17"] != null && e["I"] != null);
                     var dt = TimeUtils.ParseDateTime((string)e["DT"], new[] { "yyyyMMddTHHmmss" });
-                    Assert.InRange(dt, sampledFrom.AddHours(-1), DateTime.Now);
+                    Assert.InRange(dt, startedAt.AddMinutes(-1), DateTime.Now);
                 }
 
-                Assert.Empty(Directory.GetFiles(TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER + ProcessMonitor));
                 var groupEvent = Directory.GetFiles(TouchpointAnalyticsClientConstants.MONITOR_HISTORY_FOLDER, "MonitorGroup_*")
                     .OrderBy(f => f).Select(f => JArray.Parse(IOHandler.ReadEncryptedContent(f)).Single()["7.45"]).Last();
                 Assert.Equal("ProcessMonitorGroup", (string)groupEvent["1"]);
+            }
+        }
+
+        /// <summary>The first upload the cloud stand-in kept; null while there is none or it is still being written.</summary>
+        private static JObject FirstUpload(string uploads)
+        {
+            try
+            {
+                var first = Directory.GetFiles(uploads).OrderBy(f => f).FirstOrDefault();
+                return first == null ? null : JObject.Parse(File.ReadAllText(first));
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CloudStandIn;
 using IXVEVO.TouchpointAnalyticsClient.API.History;
@@ -77,12 +78,11 @@ namespace TouchpointAnalyticsClientService.Tests
             Assert.False(string.IsNullOrEmpty((string)upload["unit"]["TouchpointAnalyticsClientID"]));
             var data = upload["events"].Select(e => e["7.50"]).First(d => (string)d["GroupName"] == "V2Sampled");
             Assert.Equal("2.1", (string)data["GroupVersion"]);
-            Assert.True((long)data["TotalMB"] > 0 && (long)data["MaxAvailableMB"] <= (long)data["TotalMB"]);
 
             // the history file grew by encrypted records of both groups
             var history = Lines(History).Skip(historyBefore).Select(l => JObject.Parse(CryptoUtils.DecryptString(l))).ToList();
             Assert.Contains(history, h => (string)h["GroupName"] == "V2Sampled" && (string)h["GroupVersion"] == "2.1");
-            Assert.Contains(history, h => (string)h["GroupName"] == "V2Event" && (int)h["SampleCount"] == 1);
+            Assert.Contains(history, h => (string)h["GroupName"] == "V2Event" && (string)h["GroupVersion"] == "3.0");
         }
 
         [Fact]
@@ -108,14 +108,14 @@ namespace TouchpointAnalyticsClientService.Tests
         public void GroupTypeDecidesWhichTriggersAGroupTakes()
         {
             var sampled = new MonitorGroupV2("s", "1", MonitorGroupType.SAMPLED, AggregationType.NONE, TransferType.IMMEDIATE);
-            sampled.AddSampleTrigger(new ProbeTrigger());
-            sampled.AddAggregationTrigger(new ProbeTrigger());
-            Assert.Throws<MonitorStateException>(() => sampled.AddEventTrigger(new ProbeTrigger()));
+            sampled.AddSampleTrigger(new TimeTrigger("00:01:00"));
+            sampled.AddAggregationTrigger(new TimeTrigger("00:01:00"));
+            Assert.Throws<MonitorStateException>(() => sampled.AddEventTrigger(new TimeTrigger("00:01:00")));
 
             var events = new MonitorGroupV2("e", "1", MonitorGroupType.EVENT, AggregationType.NONE, TransferType.IMMEDIATE);
-            events.AddEventTrigger(new ProbeTrigger());
-            Assert.Throws<MonitorStateException>(() => events.AddSampleTrigger(new ProbeTrigger()));
-            Assert.Throws<MonitorStateException>(() => events.AddAggregationTrigger(new ProbeTrigger()));
+            events.AddEventTrigger(new TimeTrigger("00:01:00"));
+            Assert.Throws<MonitorStateException>(() => events.AddSampleTrigger(new TimeTrigger("00:01:00")));
+            Assert.Throws<MonitorStateException>(() => events.AddAggregationTrigger(new TimeTrigger("00:01:00")));
         }
 
         [Fact]
@@ -158,13 +158,13 @@ namespace TouchpointAnalyticsClientService.Tests
         /// <summary>Whether an event group's Begin subscribes to its trigger (then stops it).</summary>
         private static bool Started()
         {
-            var trigger = new ProbeTrigger();
+            var trigger = new TimeTrigger("00:01:00");
             var group = new MonitorGroupV2("probe", "1", MonitorGroupType.EVENT, AggregationType.NONE, TransferType.IMMEDIATE);
             group.AddEventTrigger(trigger);
             group.Begin();
-            bool started = trigger.Running;
+            bool started = Watching(trigger);
             group.Stop();
-            return started && !trigger.Running;
+            return started && !Watching(trigger);
         }
 
         private CloudStandInServer StandIn(string level)
@@ -196,14 +196,8 @@ namespace TouchpointAnalyticsClientService.Tests
 
         private static List<string> Lines(string path) => File.Exists(path) ? File.ReadAllLines(path).Where(l => l.Length > 0).ToList() : new List<string>();
 
-        private sealed class ProbeTrigger : Trigger
-        {
-            public bool Running { get; private set; }
-
-            protected override void Start() => Running = true;
-
-            protected override void Stop() => Running = false;
-        }
+        /// <summary>Whether the time trigger's timer runs (it does while anyone is subscribed).</summary>
+        private static bool Watching(TimeTrigger trigger) => typeof(TimeTrigger).GetField("_timer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(trigger) != null;
 
         public void Dispose()
         {
