@@ -72,7 +72,7 @@ namespace TouchpointAnalyticsClientService.Tests
                 // stand-in down and a bundled file that does not parse: the started service stops with 1
                 File.Delete(TestEnvironment.ConfigFile);
                 env.BundledConfiguration("{ \"cloud\": tampered");
-                var offset = File.Exists(ServiceStartTests.LogFile) ? new FileInfo(ServiceStartTests.LogFile).Length : 0;
+                var offset = ServiceStartTests.LogLength();
                 var critical = ServiceStartTests.CriticalEventFiles();
                 using (var service = ServiceStartTests.StartWithMonoService())
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -31,8 +30,6 @@ namespace TouchpointAnalyticsClientService.Tests
                 .ToList();
         }
 
-        private static List<string> Lines(string path) => File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
-
         [Fact]
         public void PublishedEventReachesTheAllowedSubscriberUntilClosed()
         {
@@ -44,12 +41,12 @@ namespace TouchpointAnalyticsClientService.Tests
                 dynamic logger = publisher._subscribed.Single();
                 Assert.Equal("PnPDeviceLoggerMonitor", ((object)logger).GetType().Name);
                 string record = logger.RecordFile;
-                int before = Lines(record).Count;
+                int before = TestEnvironment.Lines(record).Count;
 
                 // what the publisher's updatefreq timer does when it fires
                 typeof(DeviceChangedPublisher).GetMethod("TimerNotification", Any).Invoke(publisher, new object[] { null });
-                for (int i = 0; i < 100 && Lines(record).Count == before; i++) Thread.Sleep(100);
-                var received = Lines(record).Skip(before).ToList();
+                for (int i = 0; i < 100 && TestEnvironment.Lines(record).Count == before; i++) Thread.Sleep(100);
+                var received = TestEnvironment.Lines(record).Skip(before).ToList();
                 Assert.Single(received);
                 Assert.Contains("\ttimetriggered\t", received[0]);
 
@@ -57,7 +54,7 @@ namespace TouchpointAnalyticsClientService.Tests
                 Assert.Empty(publisher._subscribed);
                 publisher.PublishEvent(new PnPEntityModel { EventType = "detected" });
                 Thread.Sleep(300);
-                Assert.Equal(before + 1, Lines(record).Count);
+                Assert.Equal(before + 1, TestEnvironment.Lines(record).Count);
             }
         }
 

@@ -13,7 +13,7 @@ namespace TouchpointAnalyticsClientService.Tests
     {
         private static readonly string DataFolder = TouchpointAnalyticsClientConstants.CommonDataFolderPath;
         private static readonly string ServiceExe = Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "TouchpointAnalyticsClientService.exe");
-        internal static readonly string LogFile = Path.Combine(DataFolder, "Logs", "TouchpointAnalyticsClientService.log");
+        private static readonly string LogFile = Path.Combine(DataFolder, "Logs", "TouchpointAnalyticsClientService.log");
 
         private static readonly string[] StartSteps =
         {
@@ -28,7 +28,7 @@ namespace TouchpointAnalyticsClientService.Tests
             // no data-folder configuration and no cloud: the service falls back to the bundled file
             using (new TestEnvironment().ReplaceFile(TestEnvironment.ConfigFile, null))
             {
-                var offset = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+                var offset = LogLength();
                 using (var service = StartWithMonoService())
                 {
                     WaitForLog(offset, "[onStartProfiling] InitEventMonitorOrchestrator", TimeSpan.FromSeconds(90));
@@ -96,6 +96,9 @@ namespace TouchpointAnalyticsClientService.Tests
             }
             return log;
         }
+
+        /// <summary>Where the service log ends now: what it writes next is read from there.</summary>
+        internal static long LogLength() => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
 
         internal static string ReadLog(long offset)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Microsoft.Win32;
 using Xunit;
@@ -96,6 +97,12 @@ namespace TouchpointAnalyticsClientService.Tests
             var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>The non-empty lines of a file (none while it does not exist).</summary>
+        public static List<string> Lines(string path)
+        {
+            return File.Exists(path) ? File.ReadAllLines(path).Where(l => l.Length > 0).ToList() : new List<string>();
         }
 
         private static void Write(string path, string content)

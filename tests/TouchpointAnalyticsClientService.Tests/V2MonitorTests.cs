@@ -54,7 +54,7 @@ namespace TouchpointAnalyticsClientService.Tests
                 { 'name': 'V2Event', 'version': '3.0', 'type': 'event', 'aggregation': 'NONE', 'transfer': 'IMMEDIATE',
                   'eventTriggers': [ { 'type': 'time', 'settings': '00:00:01' } ],
                   'monitors': [ '9.99', '7.50' ] } ]");
-            int historyBefore = Lines(History).Count;
+            int historyBefore = TestEnvironment.Lines(History).Count;
 
             using (new TestEnvironment().Consent().Configuration(_config.ToString()).Plugins())
             using (StandIn("NONE"))
@@ -80,7 +80,7 @@ namespace TouchpointAnalyticsClientService.Tests
             Assert.Equal("2.1", (string)data["GroupVersion"]);
 
             // the history file grew by encrypted records of both groups
-            var history = Lines(History).Skip(historyBefore).Select(l => JObject.Parse(CryptoUtils.DecryptString(l))).ToList();
+            var history = TestEnvironment.Lines(History).Skip(historyBefore).Select(l => JObject.Parse(CryptoUtils.DecryptString(l))).ToList();
             Assert.Contains(history, h => (string)h["GroupName"] == "V2Sampled" && (string)h["GroupVersion"] == "2.1");
             Assert.Contains(history, h => (string)h["GroupName"] == "V2Event" && (string)h["GroupVersion"] == "3.0");
         }
@@ -149,7 +149,7 @@ namespace TouchpointAnalyticsClientService.Tests
 
             Assert.InRange(new FileInfo(path).Length, 1, 2000);
             var kept = file.TakeAll().Cast<SystemMemoryDataClass>().Select(d => d.SampleCount).ToList();
-            var rolled = Lines(path + ".old").Select(l => (int)JObject.Parse(CryptoUtils.DecryptString(l))["SampleCount"]).ToList();
+            var rolled = TestEnvironment.Lines(path + ".old").Select(l => (int)JObject.Parse(CryptoUtils.DecryptString(l))["SampleCount"]).ToList();
             Assert.Equal(Enumerable.Range(12 - kept.Count, kept.Count), kept);
             Assert.Equal(Enumerable.Range(12 - kept.Count - rolled.Count, rolled.Count), rolled);
             Assert.False(File.Exists(path));
@@ -193,8 +193,6 @@ namespace TouchpointAnalyticsClientService.Tests
 
         /// <summary>V2 uploads waiting in the retry folder.</summary>
         private static List<string> V2Waiting() => Directory.Exists(Retry) ? Directory.GetFiles(Retry, "MonitorsV2_*").ToList() : new List<string>();
-
-        private static List<string> Lines(string path) => File.Exists(path) ? File.ReadAllLines(path).Where(l => l.Length > 0).ToList() : new List<string>();
 
         /// <summary>Whether the time trigger's timer runs (it does while anyone is subscribed).</summary>
         private static bool Watching(TimeTrigger trigger) => typeof(TimeTrigger).GetField("_timer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(trigger) != null;
