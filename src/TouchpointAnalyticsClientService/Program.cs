@@ -87,7 +87,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             WriteLog(msg, (int)resourceResolveError);
 
             EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error, WindowsEventCodes.ERROR_SERVICE_TA_INTERFACE, WindowsEventCodes.ERROR_SERVICE_TA_INTERFACE.ToString(), EventLogEntryType.Error);
-            _clientService.Exit(2);
+            _clientService?.Exit(2);
             return null;
         }
 
@@ -101,7 +101,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
 
             WriteLog(exceptionText, (int)WindowsEventCodes.ERROR_SERVICE_TA_INTERFACE);
             EventLogUtils.WriteEntryInEvents(exceptionText, EventLogEntryType.Error, WindowsEventCodes.ERROR_SERVICE_UNHANDLED_EXCEPTION, WindowsEventCodes.ERROR_SERVICE_UNHANDLED_EXCEPTION.ToString(), EventLogEntryType.Error);
-            _clientService.Exit(3);
+            _clientService?.Exit(3);
         }
 
         private static string GetExceptionText(Exception ex)

@@ -24,30 +24,32 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         public static void Start(string[] args = null)
         {
             LOG.Info("Starting service");
-            ServiceController ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME);
-            if (args != null)
-            {
-                ctl.Start(args);
-            }
-            else
-            {
-                ctl.Start();
-            }
+            using (ServiceController ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME))
+                if (args != null)
+                {
+                    ctl.Start(args);
+                }
+                else
+                {
+                    ctl.Start();
+                }
         }
 
         public static void Stop()
         {
             LOG.Info("Stopping service");
-            ServiceController ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME);
-            ctl.Stop();
+            using (ServiceController ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME))
+                ctl.Stop();
         }
 
         public static bool IsInstalled()
         {
             try
             {
-                var ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME);
-                var status = ctl.Status;
+                using (var ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME))
+                {
+                    var status = ctl.Status;
+                }
                 return true;
             }
             catch (Exception e) { }
@@ -58,8 +60,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         {
             try
             {
-                var ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME);
-                return ctl.Status == ServiceControllerStatus.Running;
+                using (var ctl = new ServiceController(TouchpointAnalyticsClientService.SERVICE_NAME))
+                    return ctl.Status == ServiceControllerStatus.Running;
             }
             catch (Exception e) { }
             return false;

@@ -433,8 +433,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             }
 
             StopMonitorAndAggregatorOrchestrators();
-            _externalAppCommunicationServer.Stop();
-            _externalAppRpcReceiver.Stop();
+            _externalAppCommunicationServer?.Stop();
+            _externalAppRpcReceiver?.Stop();
             _graphicsProviderCommunicationServer?.Stop();
             _thermalProviderCommunicationServer?.Stop();
 
@@ -452,7 +452,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             switch (enumCommand)
             {
                 case TaServiceCommand.PrintNextExection:
-                    WriteToOutput(string.Format("Next execution is scheduled to: {0:yyyy-MM-dd HH:mm:ss}", _scheduler.NextRunTime));
+                    WriteToOutput(string.Format("Next execution is scheduled to: {0:yyyy-MM-dd HH:mm:ss}", _scheduler?.NextRunTime));
                     break;
                 case TaServiceCommand.ExecuteNow:
                     WriteToOutput("Running client now");

@@ -61,6 +61,21 @@ namespace TouchpointAnalyticsClientService.Tests
                     env.Registry("ProviderConsent", "WindowsAppsRunningTime", 0);
                     timerElapses();
                     Assert.Single(Directory.GetFiles(uploads));
+
+                    // the group aggregates hourly, then its sample period changes twice: the timer keeps running on the hour
+                    env.Registry("ProviderConsent", "WindowsAppsRunningTime", 1);
+                    foreach (var change in new[] { "60,\"AggregationType\":1", "30,\"AggregationType\":1", "60,\"AggregationType\":1" })
+                    {
+                        env.Configuration(config.Replace("60,\"AggregationType\":0", change));
+                        timerElapses();
+                    }
+                    Assert.True(RunningTimeTimer().Enabled);
+
+                    // the monitor left every group: nothing more is collected for the old one
+                    env.Configuration(config.Replace("WindowsAppsRunningTime\"]}]", "WindowsProcessMonitor\"]}]"));
+                    var sent = Directory.GetFiles(uploads).Length;
+                    timerElapses();
+                    Assert.Equal(sent, Directory.GetFiles(uploads).Length);
                 }
                 finally
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Xunit;
@@ -63,6 +64,14 @@ namespace TouchpointAnalyticsClientService.Tests
                 Assert.Contains("Forcefully crash TouchpointAnalyticsClientService to generate Critical logs.", File.ReadAllText(written));
                 File.Delete(written);
             }
+        }
+
+        [Fact]
+        public void StopOfAServiceWhoseStartMadeNoServersRunsToItsEnd()
+        {
+            // a stop that comes before the start got as far as the external-app servers
+            var service = new IXVEVO.TouchpointAnalyticsClient.Service.TouchpointAnalyticsClientService();
+            service.GetType().GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
         }
 
         /// <summary>Starts the service as the README's start command does (mono-service, a lock file, no daemon).</summary>

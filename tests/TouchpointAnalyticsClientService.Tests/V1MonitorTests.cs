@@ -42,8 +42,18 @@ namespace TouchpointAnalyticsClientService.Tests
             [Average("13"), Minimum("14")] public double Memory { get; set; }
         }
 
-        [Fact]
-        public void SampledProcessesAreAggregatedAndUploadedAsEventsOfClass743()
+        public interface ILoad { [Sum("20")] double Load { get; set; } }
+        public interface IUsage { [Maximum("21")] double Usage { get; set; } }
+        public class TwoInterfacesDataClass : MonitorDataClass, ILoad, IUsage
+        {
+            public double Load { get; set; }
+            public double Usage { get; set; }
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)] // sent after a random delay
+        public void SampledProcessesAreAggregatedAndUploadedAsEventsOfClass743(int transferType)
         {
             int port = TestEnvironment.FreePort();
             var config = JObject.Parse(File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.ProgramFilesFolder, "taconfig.json")));
@@ -53,6 +63,7 @@ namespace TouchpointAnalyticsClientService.Tests
             group["SamplePeriod"] = 1;
             group["AggregationPeriod"] = 0;
             group["AggregationType"] = 0;
+            group["TransferType"] = transferType;
             Directory.CreateDirectory(_work);
             File.WriteAllText(Path.Combine(_work, "served.json"), config.ToString());
             var uploads = Path.Combine(_work, "uploads");
@@ -73,6 +84,8 @@ namespace TouchpointAnalyticsClientService.Tests
                     Assert.True(SpinWait.SpinUntil(() => (upload = FirstUpload(uploads)) != null, TimeSpan.FromMinutes(3.5)), "nothing was uploaded");
                     Assert.True(SpinWait.SpinUntil(() => !Directory.EnumerateFiles(TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER + ProcessMonitor).Any(), TimeSpan.FromSeconds(10)),
                         "the sent aggregation was not deleted");
+                    Assert.True(SpinWait.SpinUntil(() => !Directory.EnumerateFiles(TouchpointAnalyticsClientConstants.MONITOR_HISTORY_FOLDER, ProcessMonitor + "*").Any(), TimeSpan.FromSeconds(15)),
+                        "the sent history file was kept");
                 }
                 finally
                 {
@@ -138,10 +151,15 @@ namespace TouchpointAnalyticsClientService.Tests
             // at most maxAllowedSample packets: the latest ones
             Assert.True(summary.Process(packets, 1, "20240102T100000", null, 2, 1));
             Assert.Equal(new Dictionary<string, double> { { "8", 5 }, { "9", 3 }, { "13", 25 }, { "14", 20 } }, Results(Read(summary), 0));
+
+            // the statistics of every interface the data class implements
+            var both = Summary(typeof(TwoInterfacesDataClass));
+            Assert.True(both.Process(new[] { JsonConvert.DeserializeObject(new PacketSample(new[] { new TwoInterfacesDataClass { Load = 2, Usage = 3 } }).ToString()) }, 1, "20240102T100000", null, 0, 1));
+            Assert.Equal(new Dictionary<string, double> { { "20", 2 }, { "21", 3 } }, Results(Read(both), 0));
         }
 
         [Fact]
-        public void FewerSamplesThanTheMinimumAreDiscardedNotAggregated()
+        public void FewerSamplesThanTheMinimumAreDiscardedNotAggregatedNorSamplesThatCouldNotBeFrozen()
         {
             Assert.False(Summary().Process(Packets(new[] { ("a", 1.0, 10.0) }, new[] { ("a", 2.0, 20.0) }), 3, "20240102T100000", null, 0, 0));
 
@@ -158,6 +176,12 @@ namespace TouchpointAnalyticsClientService.Tests
             Assert.Equal(0, persistor.SamplesAvailable);
             Assert.False(Directory.Exists(TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER + name));
             var kept = IOHandler.ReadEncryptedLines(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME);
+            Assert.Equal(3, (int)JObject.Parse(kept.Single())["Sample"][0]);
+
+            // something is in the way of the temp file: the sample file stays as it is
+            Directory.CreateDirectory(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME + ".tmp");
+            persistor.FreezeForProcessing();
+            kept = IOHandler.ReadEncryptedLines(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME);
             Assert.Equal(3, (int)JObject.Parse(kept.Single())["Sample"][0]);
         }
 
@@ -196,10 +220,10 @@ namespace TouchpointAnalyticsClientService.Tests
             }
         }
 
-        private static StatisticSummary Summary()
+        private static StatisticSummary Summary(Type dataClass = null)
         {
             var extract = typeof(ServiceMonitorsLoader).GetMethod("ExtractStatistics", BindingFlags.Instance | BindingFlags.NonPublic);
-            return new StatisticSummary((List<StatisticGroup>)extract.Invoke(new ServiceMonitorsLoader(), new object[] { typeof(TestDataClass) }));
+            return new StatisticSummary((List<StatisticGroup>)extract.Invoke(new ServiceMonitorsLoader(), new object[] { dataClass ?? typeof(TestDataClass) }));
         }
 
         /// <summary>Sample packets as PacketPersistor keeps and reads them.</summary>

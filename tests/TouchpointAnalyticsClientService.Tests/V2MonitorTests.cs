@@ -119,7 +119,7 @@ namespace TouchpointAnalyticsClientService.Tests
         }
 
         [Fact]
-        public void DelayFinderWaitsForTheNextHourOrHalfHourAndTransfersWithinTheHour()
+        public void DelayFinderWaitsForTheNextHourOrHalfDayAndTransfersWithinTheHour()
         {
             Assert.Equal(TimeSpan.Zero, DelayFinder.ForAggregationType(AggregationType.NONE));
             Assert.Equal(TimeSpan.Zero, DelayFinder.ForTransferType(TransferType.IMMEDIATE));
@@ -128,9 +128,9 @@ namespace TouchpointAnalyticsClientService.Tests
             Assert.InRange(hourly, TimeSpan.Zero, TimeSpan.FromHours(1));
             Assert.Equal(0, (DateTime.Now + hourly).Minute);
 
-            var halfHourly = DelayFinder.ForAggregationType(AggregationType.TWICE_DAILY);
-            Assert.InRange(halfHourly, TimeSpan.Zero, TimeSpan.FromMinutes(30));
-            Assert.Contains((DateTime.Now + halfHourly).Minute, new[] { 0, 30 });
+            var twiceDaily = DelayFinder.ForAggregationType(AggregationType.TWICE_DAILY);
+            Assert.InRange(twiceDaily, TimeSpan.Zero, TimeSpan.FromHours(12));
+            Assert.Contains((DateTime.Now + twiceDaily).ToString("HH:mm"), new[] { "00:00", "12:00" });
 
             Assert.InRange(DelayFinder.ForTransferType(TransferType.ONCE_PER_HOUR), TimeSpan.Zero, TimeSpan.FromHours(1) - TimeSpan.FromTicks(1));
             Assert.Throws<ArgumentOutOfRangeException>(() => DelayFinder.ForAggregationType((AggregationType)42));

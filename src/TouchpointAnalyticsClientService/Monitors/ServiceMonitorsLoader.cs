@@ -86,7 +86,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             var interfaces = dcType.GetInterfaces();
             if (interfaces != null)
                 foreach (var intf in interfaces)
-                    props = intf.GetProperties().ToList();
+                    props.AddRange(intf.GetProperties());
 
             props.AddRange(dcType.GetProperties());
 
@@ -176,7 +176,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         {
             var implementations = new List<Type>();
 
-            foreach (var mf in GetFolderPathToInspect())
+            foreach (var mf in GetFolderPathToInspect() ?? Enumerable.Empty<Assembly>())
             {
                 try
                 {

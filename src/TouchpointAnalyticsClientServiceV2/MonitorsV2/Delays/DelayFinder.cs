@@ -14,9 +14,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
                 case AggregationType.HOURLY:
                     return now.Date.AddHours(now.Hour + 1) - now;
                 case AggregationType.TWICE_DAILY:
-                    return now.Minute < 30
-                        ? now.Date.AddHours(now.Hour).AddMinutes(30) - now
-                        : now.Date.AddHours(now.Hour + 1) - now;
+                    return now.Hour < 12
+                        ? now.Date.AddHours(12) - now
+                        : now.Date.AddDays(1) - now;
                 default:
                     throw new ArgumentOutOfRangeException($"Unknown {nameof(AggregationType)}: {aggregationType}");
             }

@@ -39,6 +39,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
 
         private CloudUploaderHandler _uploaderHandler;
         private bool _hasConsent;
+        private System.Threading.CancellationTokenSource _aggregationStartDelay;
 
         private Random _random = new Random();
 
@@ -112,10 +113,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
 
             switch(_type) {
                 case MonitorGroupType.AGGREGATION:
-                    Task.Delay(DelayFinder.ForAggregationType(_aggregationType)).ContinueWith(_ => {
+                    _aggregationStartDelay = new System.Threading.CancellationTokenSource();
+                    Task.Delay(DelayFinder.ForAggregationType(_aggregationType), _aggregationStartDelay.Token).ContinueWith(_ => {
                         _sampleTriggers.ForEach(t => t.Triggered += SampleTriggered);
                         _aggregationTriggers.ForEach(t => t.Triggered += AggregationTriggered);
-                    });
+                    }, TaskContinuationOptions.OnlyOnRanToCompletion);
                     break;
                 case MonitorGroupType.EVENT:
                     _eventTriggers.ForEach(t => t.Triggered += EventTriggered);
@@ -127,6 +129,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
         }
 
         public void Stop() {
+            _aggregationStartDelay?.Cancel();
             _monitors.ForEach(monitor => monitor.Close());
             _sampleTriggers.ForEach(t => t.Triggered -= SampleTriggered);
             _aggregationTriggers.ForEach(t => t.Triggered -= AggregationTriggered);

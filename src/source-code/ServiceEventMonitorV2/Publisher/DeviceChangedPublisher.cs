@@ -188,7 +188,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
         {
             ManagementBaseObject msg;
             msg = (ManagementBaseObject)v["TargetInstance"];
-            Guid guid = new Guid(msg.GetPropertyValue("ClassGuid")?.ToString());
+            Guid.TryParse(msg.GetPropertyValue("ClassGuid")?.ToString(), out Guid guid);
             if (ShouldCollectGuid(guid))
             {
                 return msg;

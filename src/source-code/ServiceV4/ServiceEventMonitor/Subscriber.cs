@@ -64,6 +64,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                     LOG.Info("Error processing message : " + ex.Message);
                 }
             }
+            _msgQueue.Dispose();
         }
 
         public virtual void CloseSubscription()
@@ -74,6 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                 {
                     _unsubscriber.Dispose();
                 }
+                _msgQueue.CompleteAdding();
             }
             catch (Exception e1)
             {

@@ -254,7 +254,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                 catch (Exception exception)
                 {
                     LOG.Error("Unable to freeze file [" + _path + "]. Reason: " + exception.Message);
-                    IOHandler.DeleteFile(_path);
+                    IOHandler.DeleteFile(_tmpFile);
                 }
             }
         }

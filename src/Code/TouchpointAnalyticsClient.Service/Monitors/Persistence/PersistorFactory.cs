@@ -95,6 +95,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
             {
                 string strContent = String.Empty;
                 Dictionary<object, List<JObject>> dicJsonData = new Dictionary<object, List<JObject>>();
+                List<FileInfo> mergedFiles = new List<FileInfo>();
                 DirectoryInfo directoryInfo = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.TransferInterfaceFolder + "\\", FolderManager.FOLDER_RETRY_MONITOR_LATER));
                 var settings = new JsonMergeSettings
                 {
@@ -109,6 +110,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                     {
                         try
                         {
+                            strContent = String.Empty;
                             if (IOHandler.ReadEncryptedLines(fileInfo.FullName) != null)
                                 strContent = IOHandler.ReadEncryptedLines(fileInfo.FullName).FirstOrDefault();
 
@@ -116,7 +118,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                             {
                                 dicJsonData = ConvertMonitorRetryDataToDic(strContent, dicJsonData);
 
-                                fileInfo.Delete();
+                                mergedFiles.Add(fileInfo);
 
                             }
                         }
@@ -136,6 +138,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                         var aggFileSaved = IOHandler.PersistText(aggFileInfo.DirectoryName + "\\", aggFileInfo.Name, Convert.ToString(headerData), false);
                         if (aggFileSaved)
                         {
+                            mergedFiles.ForEach(file => file.Delete());
                             var uploadHandler = new CloudUploaderHandler();
                             uploadHandler.Authenticate();
                             uploadHandler.Process(new List<FileInfo> { aggFileInfo }, true);

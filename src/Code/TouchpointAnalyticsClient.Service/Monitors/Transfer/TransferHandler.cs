@@ -6,6 +6,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Service.Common;
 using log4net;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -96,6 +97,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
 
         private void RandomSendToCloud(string[] aggFiles, string aggContent, string monitorName)
         {
+            var scheduledFiles = new List<string>();
             foreach (string aggfile in aggFiles)
             {
                 string aggFileScheduled;
@@ -104,14 +106,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                 {
                     aggFileScheduled = aggfile + TouchpointAnalyticsClientConstants.SCHEDULED_EXTENSION;
                     File.Move(aggfile, aggFileScheduled);
+                    scheduledFiles.Add(aggFileScheduled);
                 }
                 catch (Exception exception)
                 {
                     LOG.Error($"Unable to mark file [{aggfile}] for schedule. Reason: {exception.Message}");
                     break;
                 }
+            }
 
-                Task transferTask = new Task(() => SynchedSendToCloud(aggFiles, aggContent,monitorName));
+            if (scheduledFiles.Count > 0)
+            {
+                Task transferTask = new Task(() => SynchedSendToCloud(scheduledFiles.ToArray(), aggContent,monitorName));
                 SendWithDelay(transferTask);
             }
         }

@@ -23,6 +23,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
         private double TimeInterval = TimeSpan.FromHours(1).TotalMilliseconds;
         private static MonitorGroup MyMonitorGroup;
         private AggregationType AggregationType;
+        private bool paused;
         private static WindowsAppsRunningTimeScheduler Scheduler = new WindowsAppsRunningTimeScheduler();
         private WindowsAppsRunningTimeScheduler()
         {
@@ -39,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                 bool NeedRestart = false;
                 if (MonitorGroups != null && MonitorGroups.Count > 0)
                 {
-                    NewMyMonitorGroup = MonitorGroups.Where(item => item.Monitors.Contains(MonitorName)).FirstOrDefault();
+                    NewMyMonitorGroup = MonitorGroups.Where(item => item.Monitors?.Contains(MonitorName) == true).FirstOrDefault();
                     if (MyMonitorGroup == null && NewMyMonitorGroup != null)
                     {
                         NeedRestart = true;
@@ -49,6 +50,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                         NeedRestart = MyMonitorGroup.Description != NewMyMonitorGroup.Description ||
                             MyMonitorGroup.SamplePeriod != NewMyMonitorGroup.SamplePeriod ||
                             MyMonitorGroup.AggregationType != NewMyMonitorGroup.AggregationType;
+                    }
+                    else if (MyMonitorGroup != null)
+                    {
+                        // the monitor is in no group any more
+                        NeedRestart = true;
                     }
                     if (NeedRestart)
                     {
@@ -89,6 +95,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
         {
             lock (Scheduler)
             {
+                Scheduler.paused = false;
                 Scheduler.Start();
             }
         }
@@ -97,6 +104,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
         {
             lock (Scheduler)
             {
+                Scheduler.paused = true;
                 if (Scheduler.timeRunningTimer.Enabled)
                 {
                     Scheduler.Stop();
@@ -124,12 +132,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                     DateTime triggerTime = new DateTime(nextDateHour.Year, nextDateHour.Month, nextDateHour.Day, nextDateHour.Hour, 0, 0);
                     Task.Delay(triggerTime - now).ContinueWith(t =>
                     {
-                        timeRunningTimer.Start();
+                        lock (this)
+                        {
+                            if (!paused) timeRunningTimer.Start();
+                        }
                     });
                 }
                 else
                 {
-                    this.AggregationType = AggregationType.NotAligned;
+                    this.AggregationType = MyMonitorGroup.AggregationType;
                     timeRunningTimer.Start();
                 }
             }

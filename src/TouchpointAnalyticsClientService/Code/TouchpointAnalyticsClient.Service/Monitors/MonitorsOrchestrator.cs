@@ -34,8 +34,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         /** Cancellation token for FetchTasks execution cancel request */
         private CancellationTokenSource cancelationMonitorProviderRequester;
 
-        /** If Aggregation is not aligned then TRUE **/
-        private bool isNotAligned = false;
+        /** If Aggregation is not aligned then TRUE (for the monitor task that sets it) **/
+        private readonly AsyncLocal<bool> isNotAligned = new AsyncLocal<bool>();
 
         /** Define how many data perio are required to call an information processing iteration **/
         private const int samplePointThreshold = 1;
@@ -351,7 +351,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                     MonitorGroup mg = null;
                                     if (lstMonitorGroup != null && lstMonitorGroup.Count > 0)
                                     {
-                                        mg = lstMonitorGroup.Where(item => item.Monitors.Contains(monitorName)).FirstOrDefault();
+                                        mg = lstMonitorGroup.Where(item => item.Monitors?.Contains(monitorName) == true).FirstOrDefault();
                                         isTrigerrring = Equals(monitorGroup, mg);
                                     }
 
@@ -626,7 +626,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             try
             {
                 var currentDateTime = DateTime.Now;
-                int addMilliSecondsQuantity = AddDelayInMillisec(minutes, isNotAligned);
+                int addMilliSecondsQuantity = AddDelayInMillisec(minutes, isNotAligned.Value);
                 return currentDateTime.AddMilliseconds(addMilliSecondsQuantity);
             }
             catch (Exception)
@@ -667,7 +667,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             switch (aggregationType)
             {
                 case AggregationType.NotAligned:
-                    isNotAligned = true;
+                    isNotAligned.Value = true;
                     millSeconds = AddDelayInMillisec(samplePointThreshold);
                     break;
 
@@ -742,7 +742,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message);
+                throw new Exception((ex.InnerException ?? ex).Message, ex);
             }
             return callerObj;
         }
@@ -752,7 +752,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             MonitorGroup monitor = null;
             try
             {
-                monitor = lstMonitorGroups.Where(item => item.Monitors.Contains(monitorName)).FirstOrDefault();
+                monitor = lstMonitorGroups.Where(item => item.Monitors?.Contains(monitorName) == true).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -890,7 +890,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                         }
                         else
                         {
-                            return false;
+                            continue;
                         }
                     }
                     return StartProviderTasks();
@@ -928,7 +928,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                             if (!string.IsNullOrEmpty(monitorName))
                             {
 
-                                if (lstMonitorGroups != null && lstMonitorGroups.Any(item => item.Monitors.Contains(monitorName)))
+                                if (lstMonitorGroups != null && lstMonitorGroups.Any(item => item.Monitors?.Contains(monitorName) == true))
                                 {
                                     //Release Any resources by calling Monitor-Close Method
                                     try
@@ -954,6 +954,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     {
                         LOG.Info("Flag Monitor tasks to stop... Wait...");
 
+                        cancelationMonitorProviderRequester.Cancel();
                         cancelationMonitorProviderRequester.Dispose();
                     }
 

@@ -23,7 +23,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
             }
             catch (Exception e)
             {
-                LOG.Info("Failed to initialize monitor : " + e.Message);
+                LOG.Error("Failed to initialize monitor : " + e.Message);
+                throw;
             }
         }
 
@@ -60,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message);
+                throw new Exception((ex.InnerException ?? ex).Message, ex);
             }
         }
     }

@@ -52,7 +52,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                         LOG.InfoFormat("Initializing controller for {0}...", ((TouchpointAnalyticsClient.Commons.Utils.ProviderLogInfoUtils)provider).Name);
                         controller.Setup(provider);
 
-                        _providerTasks.Add(new Task(() => { RunServiceModule(provider); }, _cancelationRequester.Token));
+                        _providerTasks.Add(new Task(() => { RunServiceModule(provider).Wait(); }, _cancelationRequester.Token));
                         
                     });
                 }
@@ -99,8 +99,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                     LOG.InfoFormat("Requesting Stop");
                     _cancelationRequester.Cancel();
 
-                    _providers.ForEach(provider => provider.ServiceModule.Close());
                     _providerTasks.ForEach(task => { task.Wait(); });
+                    _providers.ForEach(provider => provider.ServiceModule.Close());
                 }
             }
         }
@@ -113,7 +113,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
             return process.Length == 0 ? false : true;
         }
 
-        private async void RunServiceModule(Provider provider)
+        private async Task RunServiceModule(Provider provider)
         {
            
 

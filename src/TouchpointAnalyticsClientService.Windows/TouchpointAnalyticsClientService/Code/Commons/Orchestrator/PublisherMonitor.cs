@@ -191,7 +191,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message);
+                throw new Exception((ex.InnerException ?? ex).Message, ex);
             }
         }
     }

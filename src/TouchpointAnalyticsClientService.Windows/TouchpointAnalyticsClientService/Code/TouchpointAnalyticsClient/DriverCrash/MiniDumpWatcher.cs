@@ -92,6 +92,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                 string mesg = "MiniDumpWatcher Start() blocked from config";
                 EventLogUtils.WriteEntryInEvents(mesg, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.Scheduler_DriverCrashMonitor_Blocked, m_className, System.Diagnostics.EventLogEntryType.Error);
                 LOG.Error(mesg);
+                m_isExecuting = false;
                 return true;
             }
 
@@ -102,6 +103,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                 LOG.Info("MiniDumpWatcher Start() timer succes");
                 return true;
             }
+            m_isExecuting = false;
             return false;
         }
 
@@ -152,7 +154,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                     /// if retry count = 0 
                     /// timer will be disabled until updateConfigration increment remainign retry count 
                     /// which will be checkd indirectly thru CopyTodataFolder
-
+                    m_isExecuting = false;
                     return;
                 }
             }
@@ -214,13 +216,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\CrashControl");
-                if (key != null)
-                {
-                    m_pathToWatch = (string)key.GetValue("MinidumpDir", null);
-                    if (m_pathToWatch != null)
-                        return true;
-                }
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\CrashControl"))
+                    if (key != null)
+                    {
+                        m_pathToWatch = (string)key.GetValue("MinidumpDir", null);
+                        if (m_pathToWatch != null)
+                            return true;
+                    }
             }
             catch (Exception e)
             {

@@ -85,6 +85,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             catch (Exception e)
             {
                 LOG.Error("Unable to serialize monitor [" + monitor + "] content. Reason: " + e.Message);
+                return false;
             }
 
             if (string.IsNullOrEmpty(content))

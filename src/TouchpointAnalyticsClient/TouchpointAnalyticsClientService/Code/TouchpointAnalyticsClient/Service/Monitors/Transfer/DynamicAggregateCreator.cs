@@ -90,7 +90,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     var jEnumerable = jObjectList.Children();
                     foreach (var item in jEnumerable ?? Enumerable.Empty<JToken>())
                     {
-                        int maxInstance = Convert.ToInt16(JObject.Parse(Convert.ToString(((JProperty)item).Value)).SelectTokens("I").Max());
+                        int maxInstance = Convert.ToInt32(JObject.Parse(Convert.ToString(((JProperty)item).Value)).SelectTokens("I").Max());
                         if (maxInstance > instanceValue)
                         {
                             instanceValue = maxInstance;
@@ -151,6 +151,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         private List<JObject> CreateAggregatedEvents(int aggType, int instanceValue = 0)  
         {
             var monitorClassId = string.Empty;
+            var historicInstance = instanceValue;
             ObjectCreator objectCreator = null;
             JObject jsonAggEventData = null;
             var finalAggEventJObject = new List<JObject>();
@@ -204,7 +205,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     aggEventJObject.Add(new JObject { { monitorClassId, jsonAggEventData } });
                 }
 
-                finalAggEventJObject.AddRange(UpdateWindowsProcessMonitorAggData(monitorClassId, aggEventJObject, finalAggEventJObject.Count));
+                finalAggEventJObject.AddRange(UpdateWindowsProcessMonitorAggData(monitorClassId, aggEventJObject, historicInstance + finalAggEventJObject.Count));
                 Delete(aggFileToProcess);
             }
 
