@@ -175,13 +175,14 @@ namespace TouchpointAnalyticsClientService.Tests
 
             Assert.Equal(0, persistor.SamplesAvailable);
             Assert.False(Directory.Exists(TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER + name));
-            var kept = IOHandler.ReadEncryptedLines(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME);
+            var sampleFile = TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME;
+            var kept = IOHandler.ReadEncryptedLines(sampleFile);
             Assert.Equal(3, (int)JObject.Parse(kept.Single())["Sample"][0]);
 
             // something is in the way of the temp file: the sample file stays as it is
-            Directory.CreateDirectory(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME + ".tmp");
+            Directory.CreateDirectory(sampleFile + ".tmp");
             persistor.FreezeForProcessing();
-            kept = IOHandler.ReadEncryptedLines(TouchpointAnalyticsClientConstants.SAMPLE_PACKET_FOLDER + name + "/" + TouchpointAnalyticsClientConstants.SAMPLE_FILE_NAME);
+            kept = IOHandler.ReadEncryptedLines(sampleFile);
             Assert.Equal(3, (int)JObject.Parse(kept.Single())["Sample"][0]);
         }
 
