@@ -16,6 +16,7 @@ using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Settings;
 using log4net;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper;
 using Monitor = IXVEVO.TouchpointAnalyticsClient.Commons.Monitoring.Monitor;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
@@ -41,7 +42,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         private const int samplePointThreshold = 1;
 
         /** Wait one hour to call Transfer Retry folder **/
-        private const int retryMonitorFolderTimer = 3600000; // 1 hour in mili seconds
+        private const int retryMonitorFolderInterval = 3600000; // 1 hour in mili seconds
 
         /** Device information helper */
         private readonly DeviceInformationHelper deviceInfoHelper;
@@ -136,7 +137,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     if (deleteAll)
                     {
                         //try to delete whole folder - this operation is performed on Service startup.
-                        if (global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.DeleteFolder(dataFolder))
+                        if (IOHandler.DeleteFolder(dataFolder))
                         {
                             LOG.Info(string.Format("Start Deleting MonitorFolder at path '{0}'", dataFolder));
                         }
@@ -164,7 +165,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                             if (!TouchpointAnalyticsClientConstants.AGGREGATIONS_FOLDER.Contains(item) && !TouchpointAnalyticsClientConstants.SAMPLE_TESTING_FOLDER.Contains(item))
                             {
                                 //try to delete specific monitor folder - this operation is performed on Service startup.
-                                if (global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.DeleteFolder(item))
+                                if (IOHandler.DeleteFolder(item))
                                 {
                                     LOG.Info(string.Format("Start Deleting MonitorFolder at path '{0}'", item));
                                 }
@@ -180,9 +181,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 {
                                     foreach (DirectoryInfo dir in rootDir.GetDirectories().Where(o => !lstMonitor.Contains(o.Name)).ToList())
                                     {
-                                        string deleteFolder = Convert.ToString(dir.FullName);
+                                        string deleteFolder = dir.FullName;
                                         //try to delete specific monitor folder - this operation is performed on Service startup.
-                                        if (global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.DeleteFolder(deleteFolder))
+                                        if (IOHandler.DeleteFolder(deleteFolder))
                                         {
                                             LOG.Info(string.Format("Start Deleting MonitorFolder at path '{0}'", deleteFolder));
                                         }
@@ -219,7 +220,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 if (!dir.Exists)
                 {
 
-                    global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.CreateFolder(dir.FullName);
+                    IOHandler.CreateFolder(dir.FullName);
                     LOG.Info(string.Format("Monitor-History folder created successfully."));
                 }
                 else
@@ -243,7 +244,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             directory = Path.Combine(samplePacketFolder, monitorName);
             if (Directory.Exists(directory))
             {
-                if (global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.DeleteFolder(directory))
+                if (IOHandler.DeleteFolder(directory))
                 {
                     LOG.Info(string.Format("Start Deleting Monitor-Sample Folder at path '{0}'", directory));
                 }
@@ -256,7 +257,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             directory = Path.Combine(aggregationFolder, monitorName);
             if (Directory.Exists(directory))
             {
-                if (global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper.IOHandler.DeleteFolder(directory))
+                if (IOHandler.DeleteFolder(directory))
                 {
                     LOG.Info(string.Format("Start Deleting Monitor-Aggregations at path '{0}'", directory));
                 }
@@ -309,8 +310,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 //Settle Aggregation and Sample generation time span &
                 //Delay and execution time hold
                 DateTime nowTime = DateTime.Now;
-                DateTime aggTimeSpan = UpdateTimeSpan(aggregationTimeMinutes);
-                DateTime sampleGenerationTimeSpan = nowTime;
+                DateTime nextAggregationTime = GetNextRunTime(aggregationTimeMinutes);
+                DateTime nextSampleTime = nowTime;
 
                 int sampleCollectionPeriod = monitorGroup.SamplePeriod;
                 bool requiredDelay = true;
@@ -329,8 +330,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
 
                     IEnumerable<object> processedInfo = null;
 
-                    Commons.Configuration.TaConfigurationFile readXmlConfigFile = Commons.Configuration.TaConfigurationFile.Instance;
-
                     while (!cancelationMonitorProviderRequester.Token.IsCancellationRequested)
                     {
                         nowTime = DateTime.Now;
@@ -343,16 +342,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 providerHasConsent = GetProviderHasConsent(monitorName);
 
                                 //Store Aggregated Information.
-                                if (Convert.ToInt64(nowTime.Ticks) >= Convert.ToInt64(aggTimeSpan.Ticks))
+                                if (nowTime.Ticks >= nextAggregationTime.Ticks)
                                 {
                                     //Check for monitor group information
-                                    bool isTrigerrring = false;
+                                    bool groupChanged = false;
                                     List<MonitorGroup> lstMonitorGroup = Commons.Configuration.TaConfigurationFile.Instance.ReadList<MonitorGroup>("monitorGroups");
                                     MonitorGroup mg = null;
                                     if (lstMonitorGroup != null && lstMonitorGroup.Count > 0)
                                     {
                                         mg = lstMonitorGroup.Where(item => item.Monitors?.Contains(monitorName) == true).FirstOrDefault();
-                                        isTrigerrring = Equals(monitorGroup, mg);
+                                        groupChanged = HasGroupChanged(monitorGroup, mg);
                                     }
 
                                     persistor.FreezeForProcessing();
@@ -363,7 +362,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
 
                                     if (string.IsNullOrEmpty(startTime))
                                     {
-                                        startTime = TimeUtils.FormatDateTime(aggTimeSpan.Subtract(TimeSpan.FromMinutes(aggregationTimeMinutes)));
+                                        startTime = TimeUtils.FormatDateTime(nextAggregationTime.Subtract(TimeSpan.FromMinutes(aggregationTimeMinutes)));
                                     }
 
                                     short aggType = Convert.ToInt16(monitorGroup.AggregationType);
@@ -371,14 +370,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                     //Send Aggregated Information.
                                     if (monitorName.Equals("WindowsProcessMonitor"))
                                     {
-                                        InspectResults(monitorGroup, aggregator, startTime, aggType, monitorGroup.SamplePeriod, isTrigerrring);
+                                        InspectResults(monitorGroup, aggregator, startTime, aggType, monitorGroup.SamplePeriod, groupChanged);
                                     }
                                     else
                                     {
-                                        InspectResults(monitorGroup, aggregator, startTime, aggType, null, isTrigerrring);
+                                        InspectResults(monitorGroup, aggregator, startTime, aggType, null, groupChanged);
                                     }
 
-                                    if (isTrigerrring && lstMonitorGroup != null && mg != null)
+                                    if (groupChanged && lstMonitorGroup != null && mg != null)
                                     {
                                         //Add delay and refresh if required
                                         if (monitorGroup.AggregationType != mg.AggregationType)
@@ -389,7 +388,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                         //Update next sampling time
                                         if (monitorGroup.SamplePeriod != mg.SamplePeriod)
                                         {
-                                            sampleGenerationTimeSpan = nowTime = UpdateTimeSpan(mg.SamplePeriod);
+                                            nextSampleTime = nowTime = GetNextRunTime(mg.SamplePeriod);
                                         }
 
                                         if (monitorGroup.AggregationPeriod != mg.AggregationPeriod)
@@ -405,12 +404,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                         monitorGroup = mg;
                                     }
 
-                                    aggTimeSpan = UpdateTimeSpan(aggregationTimeMinutes);
+                                    nextAggregationTime = GetNextRunTime(aggregationTimeMinutes);
                                     SetStartSampleCollectionTime(persistor, monitorGroup.AggregationType);
                                 }
 
                                 //Store Processed Information.
-                                if (Convert.ToInt64(nowTime.Ticks) >= Convert.ToInt64(sampleGenerationTimeSpan.Ticks))
+                                if (nowTime.Ticks >= nextSampleTime.Ticks)
                                 {
 
                                     bool canCollect = deviceInfoHelper.CanCollectDataOnRestartOrResume(monitorName);
@@ -426,12 +425,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                         SavePacket(monitorName, persistor, processedInfo);
                                     }
 
-                                    sampleGenerationTimeSpan = UpdateTimeSpan(monitorGroup.SamplePeriod);
+                                    nextSampleTime = GetNextRunTime(monitorGroup.SamplePeriod);
 
                                     //Refresh Aggregation time span - To remove any overlap
                                     if (monitorGroup.AggregationType == AggregationType.Hour)
                                     {
-                                        aggTimeSpan = UpdateTimeSpan(aggregationTimeMinutes);
+                                        nextAggregationTime = GetNextRunTime(aggregationTimeMinutes);
                                     }
 
                                     //Check if all files have been transferred. If not, do not change the date/hour.
@@ -443,10 +442,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                             }
                             else
                             {
-                                if (nowTime.Ticks >= aggTimeSpan.Ticks)
+                                if (nowTime.Ticks >= nextAggregationTime.Ticks)
                                 {
                                     //Update Aggregation time span
-                                    aggTimeSpan = UpdateTimeSpan(aggregationTimeMinutes);
+                                    nextAggregationTime = GetNextRunTime(aggregationTimeMinutes);
 
                                     providerHasConsent = GetProviderHasConsent(monitorName);
                                     if (providerHasConsent)
@@ -530,12 +529,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             }
             catch (Exception ex)
             {
-                string.Format("Error while saving packet for monitor [{0}] \nEx : {1}", monitorName, ex.Message);
                 LOG.Info(ex.Message);
             }
         }
 
-        private bool Equals(MonitorGroup prevObjMonitorGroup, MonitorGroup currObjMonitorGroup)
+        private bool HasGroupChanged(MonitorGroup prevObjMonitorGroup, MonitorGroup currObjMonitorGroup)
         {
             bool returnVal = false;
             try
@@ -621,7 +619,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         }
 
 
-        private System.DateTime UpdateTimeSpan(int minutes)
+        private System.DateTime GetNextRunTime(int minutes)
         {
             try
             {
@@ -644,10 +642,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 {
                     if (!string.IsNullOrEmpty(startTime))
                     {
-                        ((DataClass)monitorGroup).DateTime = TimeUtils.ParseDateTime(startTime, new string[] { "yyyyMMddTHHmmss" });
+                        monitorGroup.DateTime = TimeUtils.ParseDateTime(startTime, new string[] { "yyyyMMddTHHmmss" });
                     }
 
-                    value = SetValues(new string[] { "StartTime", "EndTime" }, new object[] { ((DataClass)monitorGroup).DateTime, ((DataClass)monitorGroup).DateTime.AddHours(monitorGroup.AggregationPeriod) });
+                    value = SetValues(new string[] { "StartTime", "EndTime" }, new object[] { monitorGroup.DateTime, monitorGroup.DateTime.AddHours(monitorGroup.AggregationPeriod) });
 
                     aggregator.Process(monitorGroup, startTime, value, aggType, uploadAllAggregated);
                 }
@@ -749,16 +747,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
 
         private MonitorGroup GetRunningMonitorGroupInfo(string monitorName)
         {
-            MonitorGroup monitor = null;
+            MonitorGroup monitorGroup = null;
             try
             {
-                monitor = lstMonitorGroups.Where(item => item.Monitors?.Contains(monitorName) == true).FirstOrDefault();
+                monitorGroup = lstMonitorGroups.Where(item => item.Monitors?.Contains(monitorName) == true).FirstOrDefault();
             }
             catch (Exception ex)
             {
                 LOG.Warn("Not able to Get Running MonitorGroup Info : Reason : " + ex);
             }
-            return monitor;
+            return monitorGroup;
         }
 
         private string GetRunningMonitorName(Monitor monitor)
@@ -786,7 +784,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
 
         private void TransferRetryMonitorFolderFile()
         {
-            System.Timers.Timer retryTransferTimer = new System.Timers.Timer(retryMonitorFolderTimer);
+            System.Timers.Timer retryTransferTimer = new System.Timers.Timer(retryMonitorFolderInterval);
             // Hook up the Elapsed event for the timer.   
             retryTransferTimer.Elapsed += MonitorRetryFolderWatcher;
             retryTransferTimer.AutoReset = true;

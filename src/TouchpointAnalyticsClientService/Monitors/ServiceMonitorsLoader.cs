@@ -37,11 +37,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
 
                     var intfs = requiredImpl.GetInterfaces();
                     if (intfs != null)
-                        foreach (Type @imp in intfs)
+                        foreach (Type intf in intfs)
                         {
-                            if (@imp.IsGenericType)
+                            if (intf.IsGenericType)
                             {
-                                var genArgs = @imp.GetGenericArguments();
+                                var genArgs = intf.GetGenericArguments();
                                 if (genArgs != null)
                                     foreach (Type arg in genArgs)
                                     {
@@ -78,7 +78,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             var result = new List<StatisticGroup>();
             var props = new List<PropertyInfo>();
 
-            IEnumerable<Attribute> customAttraFromProp = null;
+            IEnumerable<Attribute> propAttributes = null;
             List<StatisticsAttribute> statAttr = null;
 
             if (!typeof(MonitorDataClass).IsAssignableFrom(dcType)) return result;
@@ -94,12 +94,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 foreach (var prop in props)
                 {
                     if (prop.Name.Equals("DateTime") || prop.Name.Equals("Instance")) continue;
-                    customAttraFromProp = prop.GetCustomAttributes();
+                    propAttributes = prop.GetCustomAttributes();
                     statAttr = new List<StatisticsAttribute>();
 
                     //Get only the Statistics Attributes
-                    if (customAttraFromProp != null)
-                        foreach (var attr in customAttraFromProp)
+                    if (propAttributes != null)
+                        foreach (var attr in propAttributes)
                         {
                             if (attr.GetType().BaseType == typeof(StatisticsAttribute))
                                 statAttr.Add((StatisticsAttribute)attr);
@@ -120,8 +120,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                         var jsonProperty = prop.GetCustomAttribute<Newtonsoft.Json.JsonPropertyAttribute>();
                         if (jsonProperty != null)
                         {
-                            string _key = GetJsonPropertyKey(prop, customAttraFromProp);
-                            creator.AddProperty(_key, prop, statArray, prop.Name.Equals("SamplePointsActual"));
+                            string jsonKey = GetJsonPropertyKey(prop, propAttributes);
+                            creator.AddProperty(jsonKey, prop, statArray, prop.Name.Equals("SamplePointsActual"));
                         }
                         else
                         {
@@ -131,8 +131,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     else
                     {
                         //There are Group By
-                        string _key = GetJsonPropertyKey(prop, customAttraFromProp);
-                        creator.AddProperty(_key, prop, statArray, false);
+                        string jsonKey = GetJsonPropertyKey(prop, propAttributes);
+                        creator.AddProperty(jsonKey, prop, statArray, false);
                         continue;
 
                     }
@@ -176,11 +176,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         {
             var implementations = new List<Type>();
 
-            foreach (var mf in GetFolderPathToInspect() ?? Enumerable.Empty<Assembly>())
+            foreach (var assembly in GetAssembliesToInspect() ?? Enumerable.Empty<Assembly>())
             {
                 try
                 {
-                    var types = mf.GetTypes();
+                    var types = assembly.GetTypes();
                     foreach (var exportedType in types)
                     {
                         if (exportedType.IsClass)
@@ -209,13 +209,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         private List<Type> GetServiceMonitorImpls()
         {
             var implementations = new List<Type>();
-            var foldersPath = GetFolderPathToInspect();
+            var assemblies = GetAssembliesToInspect();
 
-            foreach (var mf in foldersPath ?? Enumerable.Empty<Assembly>())
+            foreach (var assembly in assemblies ?? Enumerable.Empty<Assembly>())
             {
                 try
                 {
-                    var types = mf.GetTypes();
+                    var types = assembly.GetTypes();
                     foreach (var exportedType in types)
                     {
                         if (IsTypeOfInterest(exportedType))
@@ -236,8 +236,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         }
 
         /// <summary> Get the assemblies to inspect </summary>
-        /// <returns>List of folders path with the assemblies</returns>
-        private List<Assembly> GetFolderPathToInspect()
+        /// <returns>List of the assemblies</returns>
+        private List<Assembly> GetAssembliesToInspect()
         {
             return LoadFromMonitorFolder();
         }
@@ -245,7 +245,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         /// <summary> Obsolete </summary>
         private List<Assembly> LoadMonitorsFromVisualStudioDebug()
         {
-            var folderPath = new List<Assembly>();
+            var assemblies = new List<Assembly>();
             try
             {
                 //Obtains the mock-monitors path once the code is always change during development
@@ -273,10 +273,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     foreach (var dir in rootFolder.GetDirectories())
                         if (Convert.ToString(dir).ToLower().Equals(TouchpointAnalyticsClientConstants.BIN_FOLDER))
                         {
-                            var tpFolder = string.Empty;
-                            tpFolder = Path.Combine(dir.FullName, TouchpointAnalyticsClientConstants.RELEASE_FOLDER);
-                            if (string.IsNullOrEmpty(tpFolder)) break;
-                            folderPath.AddRange(RetrieveComponents(tpFolder));
+                            var releaseFolder = Path.Combine(dir.FullName, TouchpointAnalyticsClientConstants.RELEASE_FOLDER);
+                            if (string.IsNullOrEmpty(releaseFolder)) break;
+                            assemblies.AddRange(RetrieveComponents(releaseFolder));
                             break;
                         }
 
@@ -286,21 +285,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             {
                 LOG.Warn("Unable to Load Monitors From Visual Studio Debug : " + ex.Message);
             }
-            return folderPath;
+            return assemblies;
         }
 
         /// <summary> Load Monitors from default Monitors folder </summary>
         private List<Assembly> LoadFromMonitorFolder()
         {
-            List<Assembly> folderPath = null;
+            List<Assembly> assemblies = null;
             var providerPath = GetProviderDirPath();
             if (!string.IsNullOrEmpty(providerPath))
             {
-                folderPath = new List<Assembly>();
                 LOG.Info("Loading available monitors from [" + providerPath + "] folder.");
-                folderPath = RetrieveComponents(providerPath);
+                assemblies = RetrieveComponents(providerPath);
             }
-            return folderPath;
+            return assemblies;
         }
 
         /// <summary> Get all dlls from a specific folder </summary>

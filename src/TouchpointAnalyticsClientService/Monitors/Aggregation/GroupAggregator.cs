@@ -9,7 +9,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(GroupAggregator));
 
-        private readonly int _collectedSamplesOperMin;
+        private readonly int _minSamplePoints;
         private readonly string[] _monitors;
 
         private TransferHandler _transferHandler;
@@ -21,9 +21,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation
         private int aggType;
         private bool UploadAllAggregated = false;
 
-        public GroupAggregator(int collectedSamplesOperMin, string[] monitors)
+        public GroupAggregator(int minSamplePoints, string[] monitors)
         {
-            _collectedSamplesOperMin = collectedSamplesOperMin;
+            _minSamplePoints = minSamplePoints;
             _monitors = monitors;
         }
 
@@ -41,22 +41,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation
         private void InspectSamplesToAggregate(string monitor)
         {
             var persistorForMonitor = PersistorFactory.GetPacketPersistorForMonitor(monitor, false);
-            var samplesAvaliable = persistorForMonitor.SamplesAvailable;
+            var samplesAvailable = persistorForMonitor.SamplesAvailable;
 
-            if (samplesAvaliable < _collectedSamplesOperMin)
+            if (samplesAvailable < _minSamplePoints)
             {
                 // We can't aggregate no new info. Invalidate existent samples
-                LOG.Info($"Not enought packets available for aggregation for monitor [{monitor}]. Minimum Expected [{_collectedSamplesOperMin}]; Found [{persistorForMonitor.RunInvokedCount}]. Existent samples will be deleted.");
+                LOG.Info($"Not enought packets available for aggregation for monitor [{monitor}]. Minimum Expected [{_minSamplePoints}]; Found [{persistorForMonitor.RunInvokedCount}]. Existent samples will be deleted.");
                 persistorForMonitor.Rollback();
                 LOG.Info("Samples discarded. Ready to collect new samples.");
             }
             else
             {
-                LOG.Info($"[{samplesAvaliable}] sampled packets available after [{persistorForMonitor.RunInvokedCount}] collections. Aggreation will start.");
+                LOG.Info($"[{samplesAvailable}] sampled packets available after [{persistorForMonitor.RunInvokedCount}] collections. Aggreation will start.");
 
                 int maxAllowedSample = monitorGroup.AggregationPeriod * 60 / monitorGroup.SamplePeriod;
 
-                if (Aggregate(persistorForMonitor, _collectedSamplesOperMin, aggregateTime, value, maxAllowedSample, aggType))
+                if (Aggregate(persistorForMonitor, _minSamplePoints, aggregateTime, value, maxAllowedSample, aggType))
                 {
                     _transferHandler.SendAggregatedContent(monitor, monitorGroup, UploadAllAggregated, aggType);
                 }

@@ -81,16 +81,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Helper
         /// </summary>
         public String BindTimeStampData(int evaluationPos, JObject jObject)
         {
-            string teRetorn = string.Empty;
+            string timestamp = string.Empty;
             try
             {
-                teRetorn = _fullObject.Summary.Evaluations[evaluationPos].TimeStamp.Timestamp;
+                timestamp = _fullObject.Summary.Evaluations[evaluationPos].TimeStamp.Timestamp;
             }
             catch (Exception ex)
             {
                 LOG.Error("Unable to Merge Sample Count Data in JObject object. Reason: " + ex.Message);
             }
-            return teRetorn;
+            return timestamp;
         }
 
         /// <summary>
@@ -106,9 +106,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Helper
         /// </summary>
         public String GetEvaluationClassId(int evaluationPos)
         {
-             string retorno = _fullObject.Summary.Evaluations[evaluationPos].GroupKeys.ClassID;
-             if (retorno == null ) { retorno = string.Empty; }
-             return retorno;
+             string classId = _fullObject.Summary.Evaluations[evaluationPos].GroupKeys.ClassID;
+             if (classId == null ) { classId = string.Empty; }
+             return classId;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
     public class PacketPersistor : IDisposable
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(PacketPersistor));
-        private static readonly object _fileHandler = new object();
+        private static readonly object _fileLock = new object();
 
         private string _monitorBinded;
         private string _tmpFile;
@@ -52,7 +52,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         private void InitializeInstance(string monitorName, bool isSetUpCall)
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 _path = _basePath + monitorName + "\\";
 
@@ -108,7 +108,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         private object ReadLast()
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 string[] content = IOHandler.ReadEncryptedLines(_path);
 
@@ -157,7 +157,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                 return;
             }
 
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 if (!IOHandler.PersistLine(_path, converted, true))
                 {
@@ -227,7 +227,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         private string[] ReadAll(string pathToUse)
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 return IOHandler.ReadEncryptedLines(pathToUse);
             }
@@ -235,7 +235,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         internal void FreezeForProcessing()
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 try
                 {
@@ -315,7 +315,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         public bool CommitProcessing()
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 if (IOHandler.DeleteFile(_tmpFile))
                 {
@@ -330,7 +330,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         public void Rollback()
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 IOHandler.DeleteFile(_tmpFile);
             }
@@ -338,7 +338,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
 
         public void deleteSampleFile()
         {
-            lock (_fileHandler)
+            lock (_fileLock)
             {
                 IOHandler.DeleteFile(_path);
             }

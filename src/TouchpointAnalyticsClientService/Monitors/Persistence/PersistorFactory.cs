@@ -24,7 +24,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
         private static ILog LOG = LogManager.GetLogger(typeof(PersistorFactory));
         
        
-        private static bool GetContainKeys(string monitorKey)
+        private static bool HasPersistor(string monitorKey)
         {
             bool retVal = false;
             if (_persistors != null && _persistors.ContainsKey(monitorKey))
@@ -75,12 +75,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
         {
             lock (_persistorAccess)
             {
-                if (!isSetUpCall && GetContainKeys(monitor))
+                if (!isSetUpCall && HasPersistor(monitor))
                     return _persistors[monitor];
 
                 PacketPersistor retVal = new PacketPersistor(monitor, isSetUpCall);
 
-                if (GetContainKeys(monitor))
+                if (HasPersistor(monitor))
                     _persistors.Remove(monitor);
 
                 _persistors.Add(monitor, retVal);
@@ -97,11 +97,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                 Dictionary<object, List<JObject>> dicJsonData = new Dictionary<object, List<JObject>>();
                 List<FileInfo> mergedFiles = new List<FileInfo>();
                 DirectoryInfo directoryInfo = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.TransferInterfaceFolder + "\\", FolderManager.FOLDER_RETRY_MONITOR_LATER));
-                var settings = new JsonMergeSettings
-                {
-                    MergeArrayHandling = MergeArrayHandling.Union
-                };
-
 
                 if (directoryInfo.Exists)
                 {

@@ -11,6 +11,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper;
 using IXVEVO.TouchpointAnalyticsClient.Service.Common;
+using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Helper;
 using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Monitors.Helper;
 using log4net;
@@ -191,7 +192,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     jsonAggEventData = UpdateJObjectValue("I", instanceValue += 1, jsonAggEventData);
                     jsonAggEventData = UpdateJObjectValue("1", objectCreator.MonitorGroupName, jsonAggEventData);
 
-                    if (aggType.Equals(1))
+                    if (aggType.Equals((int)AggregationType.Hour))
                     {
                         jsonAggEventData = UpdateJObjectValue("DT", objectCreator.BindTimeStampData(index, jsonAggEventData), jsonAggEventData);
                     }
@@ -222,15 +223,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                 var cpuTimeTops = GetAggEventJObjectOrderBy(jTokenList, "8");
                 var dwInProcMemoryTops = GetAggEventJObjectOrderBy(jTokenList, "13");
 					
-                var finalAggEventJy = new List<JToken>();
-                finalAggEventJy.AddRange(cpuTimeTops);
-                finalAggEventJy.AddRange(dwInProcMemoryTops);
-                finalAggEventJy = finalAggEventJy.Distinct().ToList();
+                var topAggEvents = new List<JToken>();
+                topAggEvents.AddRange(cpuTimeTops);
+                topAggEvents.AddRange(dwInProcMemoryTops);
+                topAggEvents = topAggEvents.Distinct().ToList();
 					
-                finalAggEventJy = UpdateAggEventRank(finalAggEventJy, "8", cpuTimeTops.Count, "12");
-                finalAggEventJy = UpdateAggEventRank(finalAggEventJy, "13", dwInProcMemoryTops.Count, "17");
+                topAggEvents = UpdateAggEventRank(topAggEvents, "8", cpuTimeTops.Count, "12");
+                topAggEvents = UpdateAggEventRank(topAggEvents, "13", dwInProcMemoryTops.Count, "17");
 
-                foreach (var jItem in finalAggEventJy)
+                foreach (var jItem in topAggEvents)
                 {
                     var jObject = UpdateJObjectValue("I", startIndex += 1, JObject.FromObject(jItem));
                     jObjectList.Add(new JObject {{ classID, jObject } });
@@ -241,15 +242,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             return aggEventJObject;
         }
 
-        private List<JToken> GetAggEventJObjectOrderBy(List<JToken> aggEventJObject, string orderByProperty1, int count = 10)
+        private List<JToken> GetAggEventJObjectOrderBy(List<JToken> aggEventJObject, string orderByProperty, int count = 10)
         {
             var filteredJTokens = new List<JToken>();
             try
             {                
-                filteredJTokens.AddRange(aggEventJObject.OrderByDescending(item => item[orderByProperty1]).ToList().Take(count).ToList());
+                filteredJTokens.AddRange(aggEventJObject.OrderByDescending(item => item[orderByProperty]).ToList().Take(count).ToList());
                 if(filteredJTokens != null && filteredJTokens.Count > 0)
                 {
-                    filteredJTokens = filteredJTokens.Where(item => Convert.ToDouble(item[orderByProperty1]) > 0).ToList();
+                    filteredJTokens = filteredJTokens.Where(item => Convert.ToDouble(item[orderByProperty]) > 0).ToList();
                 }
             }
             catch (Exception ex)
@@ -264,22 +265,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             return aggEventJObject.OrderByDescending(item => item[orderByProperty1]).ThenByDescending(item => item[orderByProperty2]).Take(count).ToList();
         }
 
-        private List<JToken> UpdateAggEventRank(List<JToken> aggEventJObject, string orderByProperty1, int count, string inclueProperty)
+        private List<JToken> UpdateAggEventRank(List<JToken> aggEventJObject, string orderByProperty, int count, string rankProperty)
         {
             var rankAggEventJObject = new List<JToken>();
             try
             {
-                aggEventJObject = aggEventJObject.OrderByDescending(item => item[orderByProperty1]).ToList().Take(aggEventJObject.Count).ToList();
+                aggEventJObject = aggEventJObject.OrderByDescending(item => item[orderByProperty]).ToList().Take(aggEventJObject.Count).ToList();
                 var counter = 1;
                 foreach (var item in aggEventJObject)
                 {
                     if (counter <= count)
                     {
-                        item[inclueProperty] = counter++;
+                        item[rankProperty] = counter++;
                     }
                     else
                     {
-                        item[inclueProperty] = -1;
+                        item[rankProperty] = -1;
                     }
                     rankAggEventJObject.Add(item);
                 }

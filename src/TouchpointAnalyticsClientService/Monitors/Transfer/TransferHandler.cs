@@ -46,7 +46,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         private void TransferObjects(Tuple<string[], string> objectsToTransfer, string monitorName)
         {
             LOG.Debug("Starting to transfer aggregated content ");   
-            if (objectsToTransfer != null && objectsToTransfer.Item1 != null && !string.IsNullOrEmpty(Convert.ToString(objectsToTransfer.Item2)))
+            if (objectsToTransfer != null && objectsToTransfer.Item1 != null && !string.IsNullOrEmpty(objectsToTransfer.Item2))
             {
                 if (_addDelay)
                 {
@@ -65,11 +65,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         {
             foreach (string aggFile in aggFilesPathToRemove)
             {
-            DeleteAggregatedFiles(aggFile);
+            DeleteAggregatedFile(aggFile);
             }
         }
 
-        private void DeleteAggregatedFiles(string aggFilePathToRemove)
+        private void DeleteAggregatedFile(string aggFilePathToRemove)
         {
             if (_creator.Delete(aggFilePathToRemove))
             {
@@ -81,13 +81,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             }
         }
 
-        private void SynchedSendToCloud(string[] aggFileId, string aggContent, string monitorName)
+        private void SynchedSendToCloud(string[] aggFiles, string aggContent, string monitorName)
         {
            
             if (Send(aggContent, monitorName))
             {
                 LOG.Info("Content succesfully sent to the cloud.");
-                DeleteAggregatedFiles(aggFileId);
+                DeleteAggregatedFiles(aggFiles);
             }
             else
             {
@@ -127,8 +127,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             int delay = GenerateDelay();
             LOG.Info("Scheduling transfer task to start in [" + delay + "] ms.");
             await Task.Delay(delay);
-            LOG.Info("" +
-                " Scheduled transfer task will start now.");
+            LOG.Info(" Scheduled transfer task will start now.");
             transferTask.Start();
         }
 
@@ -142,8 +141,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             var cloudHandler = new CloudUploaderHandler();
             cloudHandler.Authenticate();
 
-            var retVal = cloudHandler.SaveToDisk(contentToSend, monitorName,false);
-            return retVal;
+            return cloudHandler.SaveToDisk(contentToSend, monitorName,false);
         }
 
         private Tuple<string[], string> CreateObjectsToTransfer(string monitor,
