@@ -18,7 +18,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
     internal class ClientScheduler
     {
         private static ILog LOG = LogManager.GetLogger(typeof(ClientScheduler));
-        private static string SCHEDULER_FILE_PATH = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "servicescheduler.dat");
+        private static string SCHEDULER_FILE_PATH = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, SERVICE_SCHEDULER_FILE_NAME);
         private const string DATE_FORMAT = "yyyyMMdd HHmmss";
         private const string SERVICE_SCHEDULER_FILE_NAME = "servicescheduler.dat";
 
@@ -29,7 +29,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         private const int DEFAULT_CYCLE_TIME_IN_SECONDS = 300;
         private readonly ThrottleServiceHandler _throttleDataHelper;
         private readonly Timer _schedulingTimer;
-        private string _machineIdentifider;
+        private string _machineIdentifier;
 
         public DateTime NextRunTime
         {
@@ -40,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         public ClientScheduler()
         {
             FileVersioning.Instance.BeginTransaction();
-            _machineIdentifider = Unit.CreateDefault().TouchpointAnalyticsClientID;
+            _machineIdentifier = Unit.CreateDefault().TouchpointAnalyticsClientID;
             FileVersioning.Instance.Commit();
 
             _schedulingTimer = new Timer();
@@ -67,8 +67,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
 
         public string MachineIdentifier
         {
-            get { return _machineIdentifider; }
-            internal set { _machineIdentifider = value; }
+            get { return _machineIdentifier; }
+            internal set { _machineIdentifier = value; }
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
 
         private void RunClient(DateTime scheduleDateTime, bool includeThrottleDelay)
         {
-            if (_throttleDataHelper.Enable && _throttleDataHelper.ScheduleNextTimeRequired(ref scheduleDateTime, 16, includeThrottleDelay))
+            if (_throttleDataHelper.Enable && _throttleDataHelper.ScheduleNextTimeRequired(ref scheduleDateTime, DEFAULT_FINAL_HOUR_OF_DAY, includeThrottleDelay))
             {
                 _schedulingTimer.Enabled = false;
                 UpdateNextRunTime(scheduleDateTime);

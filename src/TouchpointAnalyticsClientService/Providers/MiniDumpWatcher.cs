@@ -7,6 +7,7 @@ using System;
 using System.Timers;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
+using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
 {
@@ -21,8 +22,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
         private bool m_canRunWatcher = false;
         private bool m_isExecuting = false;
 
-        private int m_timerCycleMin = global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash.ConfigUtil.Instance.TimerInterval;
-        private int m_remainingRetryCount = global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash.ConfigUtil.Instance.RetryCount;
+        private int m_timerCycleMin = ConfigUtil.Instance.TimerInterval;
+        private int m_remainingRetryCount = ConfigUtil.Instance.RetryCount;
 
         public MiniDumpWatcher()
         {
@@ -66,7 +67,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
         {
             LOG.Info("MiniDumpWatcher Start()....");
 
-            if (System.Threading.Monitor.TryEnter(this, TimeSpan.FromMilliseconds(0)) == false)
+            if (System.Threading.Monitor.TryEnter(this, TimeSpan.Zero) == false)
             {
                 LOG.Info("MiniDumpWatcher Start() failed to get lock");
                 return false;
@@ -181,8 +182,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
             m_remainingRetryCount--;
             if (IsDataFolderReady())
             {
-                var hnadler = new global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash.MiniDumpHandler(m_pathToWatch);
-                return hnadler.CopyDumpFiles();
+                var handler = new MiniDumpHandler(m_pathToWatch);
+                return handler.CopyDumpFiles();
             }
 
             if (!m_canRunWatcher && 0 <= m_remainingRetryCount )
@@ -237,11 +238,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
 
         private bool UpdateConfiguration()
         {
-            bool res = true;
-            m_timerCycleMin = global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash.ConfigUtil.Instance.TimerInterval;
-            m_remainingRetryCount = global::TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash.ConfigUtil.Instance.RetryCount;
+            m_timerCycleMin = ConfigUtil.Instance.TimerInterval;
+            m_remainingRetryCount = ConfigUtil.Instance.RetryCount;
                        
-            return res;
+            return true;
 
         }
     }

@@ -65,7 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                 {
                     if (MyMonitorGroup != null)
                     {
-                        MonitorGpName = Convert.ToString(MyMonitorGroup.Description);
+                        MonitorGpName = MyMonitorGroup.Description;
                         TimeInterval = TimeSpan.FromMinutes(MyMonitorGroup.SamplePeriod).TotalMilliseconds;
                     }
                     else
