@@ -23,7 +23,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
         }
 
         public static TimeSpan ForTransferType(TransferType transferType) {
-            DateTime now = DateTime.Now;
             switch(transferType) {
                 case TransferType.IMMEDIATE:
                     return TimeSpan.Zero;

@@ -187,7 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2 {
 
         private void AddDataclassesToCache(IMonitor fromMonitor, params MonitorDataClass[] dataClasses) {
             Task.Run(() => {
-                var cache = (SerializedCache) MonitorCache.ForMonitor(fromMonitor);
+                var cache = MonitorCache.ForMonitor(fromMonitor);
                 cache.AppendToFile(dataClasses);
                 var waiting = cache.TakeAll();
                 if (waiting.Count > 0) UploadDataClasses(waiting);

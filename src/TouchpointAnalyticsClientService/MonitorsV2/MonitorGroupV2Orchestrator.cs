@@ -28,12 +28,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
 
         public void Begin()
         {
-            _monitorGroups.ForEach(monitor => monitor.Begin());
+            _monitorGroups.ForEach(group => group.Begin());
         }
 
         public void Stop()
         {
-            _monitorGroups.ForEach(monitor => monitor.Stop());
+            _monitorGroups.ForEach(group => group.Stop());
         }
 
         private string ClassIdForMonitor(IMonitor monitor)

@@ -13,7 +13,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.MonitorsV2.Enums
         SAMPLED = AGGREGATION,
     }
 
-    /// <summary>When an aggregation group starts: at once, at the next full hour, or at the next half hour.</summary>
+    /// <summary>When an aggregation group starts: at once, at the next full hour, or at the next noon or midnight.</summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public enum AggregationType
     {
