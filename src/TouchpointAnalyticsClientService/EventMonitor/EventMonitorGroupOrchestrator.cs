@@ -51,25 +51,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                 try
                 {
                     LOG.Info("Starting monitor group : " + monitorGroupSetting.MonitorGroupName);
-                    IEnumerable<Settings.MonitorSetting> peipheralsSettings = monitorGroupSetting.Publishers;
-                    foreach (Settings.MonitorSetting peipheralsSetting in peipheralsSettings ?? Enumerable.Empty<MonitorSetting>())
+                    IEnumerable<Settings.MonitorSetting> publisherSettings = monitorGroupSetting.Publishers;
+                    foreach (Settings.MonitorSetting publisherSetting in publisherSettings ?? Enumerable.Empty<MonitorSetting>())
                     {
-                        var model = peipheralsSetting.Setting.MonitorModel;
+                        var model = publisherSetting.Setting.MonitorModel;
 
-                        var subscriberType = GetSubscribers(model);
-                        var monitorType = peipheralsSetting.Type;
+                        var subscriberTypes = GetSubscribers(model);
+                        var monitorType = publisherSetting.Type;
                         
                         switch (monitorType)
                         {
                             case Enums.MonitorType.PnPDeviceChanged:
                                 var deviceChangedPublisher =
-                                    new DeviceChangedPublisher(peipheralsSetting.Setting, subscriberType);
+                                    new DeviceChangedPublisher(publisherSetting.Setting, subscriberTypes);
                                 lstPublisherGroup.Add(new PublisherData(deviceChangedPublisher));
                                 break;
                             case Enums.MonitorType.DisplayChanged:
                                 break;
                            default:
-                                LOG.Warn($"No monitor group implemented for : {peipheralsSetting.Type}");
+                                LOG.Warn($"No monitor group implemented for : {publisherSetting.Type}");
                                 break;
                         }
                     }
@@ -86,11 +86,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
 
         public void Close()
         {
-            foreach (PublisherData lstMonitor in _publisherGroups ?? Enumerable.Empty<PublisherData>())
+            foreach (PublisherData publisherData in _publisherGroups ?? Enumerable.Empty<PublisherData>())
             {
                 try
                 {
-                    lstMonitor.Close();
+                    publisherData.Close();
                 }
                 catch (Exception ex)
                 {

@@ -77,9 +77,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                 }
                 _msgQueue.CompleteAdding();
             }
-            catch (Exception e1)
+            catch (Exception e)
             {
-                LOG.Info("Exception closing subscription : " + e1.Message);
+                LOG.Info("Exception closing subscription : " + e.Message);
             }
         }
 

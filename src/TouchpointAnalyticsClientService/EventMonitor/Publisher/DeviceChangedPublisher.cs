@@ -19,7 +19,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(DeviceChangedPublisher));
 
-        private DeviceChangedSettingArgs _serializedSetting;
+        private DeviceChangedSettingArgs _settingArgs;
 
         private const string DefaultArgs = "removed,detected";
 
@@ -52,7 +52,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
 
         private bool ShouldCollectGuid(Guid guid)
         {
-            Guid[] guids = _serializedSetting.GUIDs;
+            Guid[] guids = _settingArgs.GUIDs;
             if (guids == null || guids.Length == 0 || guids.Contains(guid))
             {
                 return true;
@@ -67,7 +67,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
         {
             _lstSubscribers = lstSubscribers;
             Setting = setting;
-            _serializedSetting = JsonConvert.DeserializeObject<DeviceChangedSettingArgs>(Setting.Arguments?.ToString());
+            _settingArgs = JsonConvert.DeserializeObject<DeviceChangedSettingArgs>(Setting.Arguments?.ToString());
             _subscribed = new List<IObserver<PnPEntityModel>>();
         }
 
@@ -81,14 +81,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
             int count = _subscribed.Count();
             if (count > 0)
             {
-                RegisterWmiEvent(string.IsNullOrEmpty(_serializedSetting.Events) ? DefaultArgs : _serializedSetting.Events);
-                int frequency = _serializedSetting.UpdateFrequency;
+                RegisterWmiEvent(string.IsNullOrEmpty(_settingArgs.Events) ? DefaultArgs : _settingArgs.Events);
+                int frequency = _settingArgs.UpdateFrequency;
                 RegisterTimer(frequency == 0 ? DefaultFrequency : frequency);
             }
 
         }
 
-        private void RegisterTimer(int afterHr = 24)
+        private void RegisterTimer(int afterHr = DefaultFrequency)
         {
             AutoResetEvent autoEvent = new AutoResetEvent(false);
             stateTimer = new System.Threading.Timer(TimerNotification, autoEvent, TimeSpan.FromHours(afterHr),
@@ -111,27 +111,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
             {
                 LOG.Info("Registering WMIEventWatchers");
 
-                int detvPolling = DefaultEventPollingFrequencySec;
-                int remvPolling = DefaultEventPollingFrequencySec;
-                if (_serializedSetting.DetectedEventPollingInterval != 0)
+                int detectedPollingSec = DefaultEventPollingFrequencySec;
+                int removedPollingSec = DefaultEventPollingFrequencySec;
+                if (_settingArgs.DetectedEventPollingInterval != 0)
                 {
-                    detvPolling = _serializedSetting.DetectedEventPollingInterval;
+                    detectedPollingSec = _settingArgs.DetectedEventPollingInterval;
                 }
 
-                if (_serializedSetting.RemoveEventPollingInterval != 0)
+                if (_settingArgs.RemoveEventPollingInterval != 0)
                 {
-                    remvPolling = _serializedSetting.RemoveEventPollingInterval;
+                    removedPollingSec = _settingArgs.RemoveEventPollingInterval;
                 }
 
                 if (args.Contains("detected"))
                 {
                     try
                     {
-                        ManagementEventWatcher deviceDetectedEvent = new ManagementEventWatcher(
-                            new WqlEventQuery($"SELECT * FROM __InstanceCreationEvent WITHIN {detvPolling} WHERE " +
+                        ManagementEventWatcher deviceDetectedWatcher = new ManagementEventWatcher(
+                            new WqlEventQuery($"SELECT * FROM __InstanceCreationEvent WITHIN {detectedPollingSec} WHERE " +
                                               $"TargetInstance ISA 'Win32_PnPEntity'"));
-                        deviceDetectedEvent.EventArrived += DeviceInsertedEvent;
-                        deviceDetectedEvent.Start();
+                        deviceDetectedWatcher.EventArrived += DeviceInsertedEvent;
+                        deviceDetectedWatcher.Start();
                     }
                     catch (Exception ex)
                     {
@@ -145,11 +145,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
                 {
                     try
                     {
-                        ManagementEventWatcher deviceDetectedEvent = new ManagementEventWatcher(
-                            new WqlEventQuery($"SELECT * FROM __InstanceDeletionEvent WITHIN {remvPolling}" +
+                        ManagementEventWatcher deviceRemovedWatcher = new ManagementEventWatcher(
+                            new WqlEventQuery($"SELECT * FROM __InstanceDeletionEvent WITHIN {removedPollingSec}" +
                                               $" WHERE TargetInstance ISA 'Win32_PnPEntity'"));
-                        deviceDetectedEvent.EventArrived += DeviceRemovedEvent;
-                        deviceDetectedEvent.Start();
+                        deviceRemovedWatcher.EventArrived += DeviceRemovedEvent;
+                        deviceRemovedWatcher.Start();
                     }
                     catch (Exception ex)
                     {
@@ -184,14 +184,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
             }
         }
 
-        private ManagementBaseObject GetDeviceMsg(ManagementBaseObject v)
+        private ManagementBaseObject GetDeviceMsg(ManagementBaseObject newEvent)
         {
-            ManagementBaseObject msg;
-            msg = (ManagementBaseObject)v["TargetInstance"];
-            Guid.TryParse(msg.GetPropertyValue("ClassGuid")?.ToString(), out Guid guid);
+            var targetInstance = (ManagementBaseObject)newEvent["TargetInstance"];
+            Guid.TryParse(targetInstance.GetPropertyValue("ClassGuid")?.ToString(), out Guid guid);
             if (ShouldCollectGuid(guid))
             {
-                return msg;
+                return targetInstance;
             }
 
             return null;

@@ -42,12 +42,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
         /// </summary> 
         public void Initiate()
         {
-            var thisConsumer = new object[] { this };
+            var beginSubscriptionArgs = new object[] { this };
             foreach (var subscriber in _lstSubscribers ?? Enumerable.Empty<Type>())
             {
                 try
                 {
-                    PublisherInitHelper(subscriber, "BeginSubscription", thisConsumer);
+                    PublisherInitHelper(subscriber, "BeginSubscription", beginSubscriptionArgs);
                 }
                 catch (Exception ex)
                 {
@@ -88,15 +88,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
         /// </summary> 
         public IDisposable Subscribe(IObserver<T> subscriber)
         {
-            var obj_name = subscriber.GetType().Name;
+            var subscriberTypeName = subscriber.GetType().Name;
             if (_subscribed != null)
             {
                 if (!_subscribed.Contains(subscriber))
                 {
-                    var _monitorName = obj_name.Replace("Monitor", "");
-                    if (_whitelistedSubscribers.Contains(_monitorName))
+                    var subscriberName = subscriberTypeName.Replace("Monitor", "");
+                    if (_whitelistedSubscribers.Contains(subscriberName))
                     {
-                        LOG.Info(_monitorName + " subscribed successfully");
+                        LOG.Info(subscriberName + " subscribed successfully");
                         _subscribed.Add(subscriber);  
                         return new Unsubscriber<T>(this._subscribed, subscriber);
                     }
@@ -104,7 +104,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
                 
                 
             }
-            LOG.Warn("Not able to subscribe : " + obj_name);
+            LOG.Warn("Not able to subscribe : " + subscriberTypeName);
             return null;
         }
 
@@ -164,24 +164,24 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor.Publisher
         /// <summary> 
         /// Private method help Initiate Subscriber 
         /// </summary>
-        /// <param name="objecType"></param>
+        /// <param name="objectType"></param>
         /// <param name="methodName"></param>
         /// <param name="parameters"></param>
-        private void PublisherInitHelper(Type objecType, string methodName, object[] parameters)
+        private void PublisherInitHelper(Type objectType, string methodName, object[] parameters)
         {
             try
             {
-                if (objecType != null)
+                if (objectType != null)
                 {
-                    object helper = Activator.CreateInstance(objecType);
-                    var method = objecType.GetMethod(methodName);
+                    object subscriber = Activator.CreateInstance(objectType);
+                    var method = objectType.GetMethod(methodName);
                     if (method != null)
                     {
-                        method.Invoke(helper, parameters);
+                        method.Invoke(subscriber, parameters);
                     }
                     else
                     {
-                        throw new Exception(objecType.Name + " have no such Method [" + methodName + "]");
+                        throw new Exception(objectType.Name + " have no such Method [" + methodName + "]");
                     }
                 }
                 else
