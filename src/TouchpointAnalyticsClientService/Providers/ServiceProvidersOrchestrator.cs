@@ -128,7 +128,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                         await Task.Delay(delayMs, _cancelationRequester.Token);
                         continue;
                     }
-                    var start = DateTime.Now ;
                     LOG.DebugFormat("Running service provider {0}", ((TouchpointAnalyticsClient.Commons.Utils.ProviderLogInfoUtils)provider).Name);
                     var timeBefore = DateTime.Now ;
                     lock (provider)
@@ -148,7 +147,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
 
                 try
                 {
-                    await Task.Delay(Math.Max(delayMs, delayMs), _cancelationRequester.Token);
+                    await Task.Delay(delayMs, _cancelationRequester.Token);
                 }
                 catch (TaskCanceledException) { }
             }
